@@ -1,0 +1,104 @@
+using Eco.Models.Pump;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace Eco.Models
+{
+    public class EuInfoData
+    {
+        public byte[] UID;
+        public int UpdateCounter;
+        public int HwVersion;
+        public int SwVersion;
+        public int Index;
+    }
+    class EuUpdateFirmwareModel : IDisposable
+    {
+        private readonly string ComString;
+        private readonly LorrerenAsync async = null;
+        private readonly object _locker;
+
+        public EuUpdateFirmwareModel(string comPort, int baud)
+        {
+            ComString = comPort;
+            async = new LorrerenAsync(ComString, baud, false, string.Empty);
+            _locker = new object();
+        }
+
+        public async Task<(bool Ok, string Error, List<EuInfoData> Infos)> GetEuInfo(int addr)
+        {
+            var res = await Task.Run(() =>
+            {
+                List<EuInfoData> infos = new List<EuInfoData>();
+                for (int i = 0; i < 10; i++)
+                {
+                    lock (_locker)
+                    {
+                        var (ok, err, euInfo) = async.GetEUInfo(addr, i);
+                        if (ok)
+                        {
+                            infos.Add(new EuInfoData
+                            {
+                                UID = euInfo.Uid,
+                                HwVersion = euInfo.HwVersion,
+                                SwVersion = euInfo.SwVersion,
+                                UpdateCounter = euInfo.UpdCounter,
+                                Index = i
+                            });
+                        }
+                    }
+                }
+
+                return infos;
+            });
+
+            return (true, null, res);
+        }
+
+        public async Task<(bool Ok, string Error)> UpdateFirmware(int addr, int index, byte[] firmware, string password, Action<int, int> process = null)
+        {
+            var passBytes = Encoding.UTF8.GetBytes(password);
+
+            return await Task.Run(async () =>
+            {
+                var res = async.SwitchEuToFirmwareUpdateMode(addr, index, passBytes);
+                if (!res.Ok)
+                    return (false, res.Error);
+
+                await Task.Delay(3000);
+
+                int size = 32;
+                for (int i = 0; i < firmware.Length / size; i++)
+                {
+                    var set_address = async.EuSetStartAddress(addr, index, i * size, size);
+                    if (!set_address.Ok)
+                        return (false, set_address.Error);
+
+                    var chunk = firmware.Skip(i * size).Take(size).ToArray();
+                    var write = async.EuWriteFirmwareBlock(addr, index, chunk);
+                    if (!write.Ok)
+                        return (false, write.Error);
+
+                    process?.Invoke(i, firmware.Length / size);
+                }
+
+                var apply = async.EuApplyFirmware(addr, index);
+                if (!apply.Ok)
+                    return (false, apply.Error);
+
+                return (true, null);
+            });
+        }
+
+        public void Dispose()
+        {
+            lock (_locker)
+            {
+                async?.Dispose();
+            }
+        }
+    }
+}
