@@ -28,7 +28,7 @@ namespace Eco.Models
             _locker = new object();
         }
 
-        public async Task<(bool Ok, string Error, List<EuInfoData> Infos)> GetEuInfo(int addr)
+        public async Task<(bool res, string answer, List<EuInfoData> info)> GetEuInfo(int addr)
         {
             var res = await Task.Run(() =>
             {
@@ -58,7 +58,7 @@ namespace Eco.Models
             return (true, null, res);
         }
 
-        public async Task<(bool Ok, string Error)> UpdateFirmware(int addr, int index, byte[] firmware, string password, Action<int, int> process = null)
+        public async Task<(bool res, string answer)> UpdateFirmware(int addr, int index, byte[] firmware, string password, Action<int, int> process = null)
         {
             var passBytes = Encoding.UTF8.GetBytes(password);
 

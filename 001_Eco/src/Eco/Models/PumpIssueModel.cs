@@ -121,7 +121,7 @@ namespace Eco.Models
             });
         }
 
-        public async Task<(bool Ok, int Dose, string Error)> Sanction(int adr)
+        public async Task<(bool success, int dose, string Error)> Sanction(int adr)
         {
             return await Task.Run(() =>
             {

@@ -259,6 +259,18 @@ namespace Eco.Models
             }
         }
 
+        public async Task<bool> WriteTotal(int address, int total)
+        {
+            using (LorrerenAsync async = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            {
+                return await Task.Run(() =>
+                {
+                    var (Ok, Error) = async.WriteTotal(address, total);
+                    return Ok;
+                });
+            }
+        }
+
         public async Task<LorrerenAsync.LorrerenTransactionInfo> ReadLastDose(int address)
         {
             using (LorrerenAsync aztasync = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
@@ -330,7 +342,7 @@ namespace Eco.Models
                             }
                         }
 
-                        return (true, null, events);
+                        return (true, (string)null, events);
                     }
                     else
                        return (false, resultTuple.Error, null);

@@ -1,6 +1,5 @@
 using Eco.Models;
 using Eco.Models.Analizer;
-using Eco.Models.Food;
 using Eco.Models.Parameters;
 using Prism.Commands;
 using Prism.Mvvm;
@@ -11,33 +10,26 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using Eco.Resources.Controls;
-using Xceed.Wpf.Toolkit.Primitives;
 using System.IO;
 using DocumentFormat.OpenXml;
 using System.Data;
-using Eco.ViewModels.Dialogs;
 using DocumentFormat.OpenXml.Packaging;
 using Spreadsheet = DocumentFormat.OpenXml.Spreadsheet;
 using System.Windows.Media.Converters;
 using System.CodeDom;
 using System.Threading;
-using DXF_Library;
-using Application = Eco.Frontol.Application;
 using System.IO.Ports;
-using Eco.Models.Popup;
 using System.Windows.Controls;
-using Forms = System.Windows.Forms;
 using System.Threading.Tasks;
 using static Eco.Models.EcoControllerModel;
 using System.Windows.Documents;
-using Eco.Models.EcoUberFirmware;
 using static System.Net.Mime.MediaTypeNames;
-using QuestPDF.Fluent;
 
 namespace Eco.ViewModels
 {
     internal partial class MainMenuViewModel : BindableBase
     {
+        public ObservableCollection<ErrorDescriptionVM> ErrorDescriptionList { get; set; }
         public void InitErrorDescription()
         {
             ErrorDescriptionList = new ObservableCollection<ErrorDescriptionVM>()

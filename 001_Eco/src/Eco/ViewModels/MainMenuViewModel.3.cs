@@ -1,7 +1,6 @@
 using Eco.Models;
 using Eco.Models.Analizer;
 using Eco.Models.Downloader;
-using Eco.Models.Notifications;
 using Eco.Resources.Controls;
 using FirmwareSerializer;
 using Newtonsoft.Json;
@@ -126,6 +125,23 @@ namespace Eco.ViewModels
                 else
                     Messagebox.Show("Запись юстировочных параметров", result.answer, MessageBoxButton.OK, Messagebox.MessageType.Error);
                 WriteAdjustParamButtonSpinEnable = Visibility.Collapsed;
+                AllButtonEnable = true;
+            });
+
+            ApplyNewAdjustRatio = new DelegateCommand(async () =>
+            {
+                if (!AllButtonEnable)
+                    return;
+
+                AllButtonEnable = false;
+                WriteRatioButtonSpinEnable = Visibility.Visible;
+                int? pipe = PipeSelectionItems.IndexOf(SelectedPipe) >= 0 ? PipeSelectionItems.IndexOf(SelectedPipe) : (int?)null;
+                var result = await Controller.ApplyNewAdjustRatio(SelectedPort, int.Parse(SelectedBaud), SelectedDeviceAddress, Password, DeliveredVolume, pipe);
+                if (result.res)
+                    Messagebox.Show("Юстировка", result.answer, MessageBoxButton.OK, Messagebox.MessageType.Information);
+                else
+                    Messagebox.Show("Юстировка", result.answer, MessageBoxButton.OK, Messagebox.MessageType.Error);
+                WriteRatioButtonSpinEnable = Visibility.Collapsed;
                 AllButtonEnable = true;
             });
         }
@@ -263,6 +279,22 @@ namespace Eco.ViewModels
                     Messagebox.Show("Сервиcные команды", result.answer, MessageBoxButton.OK, Messagebox.MessageType.Error);
                 AllButtonEnable = true;
             });
+
+            WriteTotal = new DelegateCommand(async () =>
+            {
+                if (!AllButtonEnable) return;
+                var total = Controller.ValidateTotal(NewTotalValue);
+                if (!total.res)
+                {
+                    Messagebox.Show("Сервиcные команды", total.answer, MessageBoxButton.OK, Messagebox.MessageType.Error);
+                    return;
+                }
+                AllButtonEnable = false;
+                var result = await Controller.WriteTotal(SelectedPort, int.Parse(SelectedBaud), SelectedDeviceAddress, total.total);
+                if (!result.res)
+                    Messagebox.Show("Сервиcные команды", result.answer, MessageBoxButton.OK, Messagebox.MessageType.Error);
+                AllButtonEnable = true;
+            });
         }
 
         public string EuFileName { get=> _euFileName; set { _euFileName = value; RaisePropertyChanged("EuFileName"); } }
@@ -330,7 +362,7 @@ namespace Eco.ViewModels
                 AllButtonEnable = false;
                 EuDownloadingProgressVisibility = Visibility.Visible;
 
-                var update_result = await updater.UpdateFirmware(SelectedDeviceAddress, 0, File.ReadAllBytes(EuFileName), Password, (a, b) => 
+                var update_result = await updater.UpdateFirmware(SelectedDeviceAddress, SelectedEu.Address, File.ReadAllBytes(EuFileName), Password, (a, b) => 
                 {
                     EuProgressText = $"{a}/{b}";
                     EuDownloadingProgress = (int)(((float)a / (float)b) * 100d);

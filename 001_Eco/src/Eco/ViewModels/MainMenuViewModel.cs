@@ -1,7 +1,6 @@
 using EcoConfigurationModel;
 using Eco.Models;
 using Eco.Models.Analizer;
-using Eco.Models.Prism;
 using Eco.Views.Windows;
 using FirmwareSerializer;
 using Newtonsoft.Json;
@@ -328,13 +327,13 @@ namespace Eco.ViewModels
                 {
                     _logFileName = dialogService.FilePath;
                     IsStarted = true;
-                    a = new LorrerenAnalizer(SelectedPort, int.Parse(SelectedBaud), new LorrerenAnalizer.CaptureHandler((s) => add(s)));
+                    analizer = new LorrerenAnalizer(SelectedPort, int.Parse(SelectedBaud), new LorrerenAnalizer.CaptureHandler((s) => add(s)));
                 }
             });
             this.AnalizerStop = new DelegateCommand(() =>
             {
                 IsStarted = false;
-                a?.Dispose();
+                analizer?.Dispose();
                 write();
             });
             this.AnalizerClearLog = new DelegateCommand(() =>

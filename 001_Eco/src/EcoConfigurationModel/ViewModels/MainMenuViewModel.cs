@@ -1,12 +1,9 @@
 using Eco.Models;
 using Eco.Models.Analizer;
 using Eco.Models.Config;
-using Eco.Models.DataContracts;
 using Eco.Models.Downloader;
-using Eco.Models.Logging;
 using Eco.Models.Pump;
 using Eco.Resources.Controls;
-using Eco.ViewModels.PumpSetup;
 using Newtonsoft.Json;
 using Prism.Commands;
 using Prism.Mvvm;
@@ -38,13 +35,6 @@ namespace Eco.ViewModels
 
         private PumpIssueModel _pumpTest;
 
-        private class CommonSettings
-        {
-            public Int32 BaudrateIndex;
-            public String Port;
-            public Int32? DeviceAddress;
-            public Int32[] DrainAddress;
-        }
         private const String _settings_filename = "settings.json";
         private CommonSettings _settings;
 
@@ -366,7 +356,7 @@ namespace Eco.ViewModels
             this.CommandStatus = new CommandStatus();
 
             Pumps = new ObservableCollection<PumpVM>();
-            _settings.DrainAddress?.ToList().ForEach(a => Pumps.Add(new PumpVM() { Address = a }));
+            _settings?.DrainAddress?.ToList().ForEach(a => Pumps.Add(new PumpVM() { Address = a }));
 
             if (Pumps.Count > 0) SelectedPump = Pumps[0];
 
@@ -707,242 +697,7 @@ namespace Eco.ViewModels
                     }
 
                     CancellationToken = new CancellationTokenSource();
-                    await Task.Run(async () =>
-                    {
-
-                        if (LogEnableButton && _logFileName != null)
-                            if ((File.Exists(_logFileName) && new FileInfo(_logFileName).Length >= (logWindowContext.FileSizeIndex + 1) * 1024 * 1024) || !File.Exists(_logFileName))
-                            {
-                                if (File.Exists(_logFileName))
-                                    File.Move(_logFileName, _logFileName + "." + DateTime.Now.ToFileTime());
-
-                                foreach (var ff in Directory.GetFiles(Environment.CurrentDirectory + "\\Logs\\").OrderByDescending(a => File.GetCreationTime(a)).Skip(10).ToList())
-                                    File.Delete(ff);
-                            }
-                        await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: Подключение к порту {SelectedPort} ({SelectedBaud} baud) ..." });
-                        if (await _pumpTest.Connect())
-                        {
-                            await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: Подключение к порту {SelectedPort} успешно ..." });
-                            await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: Начало процесса поллинга ..." });
-                            while (!CancellationToken.IsCancellationRequested)
-                            {
-                                if (!ShowNozzleManagerPanel)
-                                    break;
-
-                                foreach (var pump in Pumps.ToList())
-                                {
-                                    pump.PipeType = null;
-                                    pump.Total = null;
-                                    pump.TotalReceived = false;
-                                    pump.TotalVolume = null;
-                                    pump.Status = null;
-                                    pump.Ratios = new int?[2];
-
-                                    await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: Чтение ТРК {pump.Address}" });
-                                    var stts = await _pumpTest.ReadStatus(pump.Address);
-                                    await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: СТАТУС -> {stts}" });
-                                    UpdatePumpStatus(pump, stts);
-
-                                    #region DeliveredValue
-                                    var reaedVolume = await _pumpTest.ReadDose(pump.Address, true);
-                                    await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: ВЫДАННЫЙ ОБЪЕМ -> {reaedVolume}" });
-                                    if (reaedVolume != null)
-                                        pump.Deliver = reaedVolume;
-                                    else
-                                    {
-                                        await Task.Delay(3000);
-                                        stts = await _pumpTest.ReadStatus(pump.Address);
-                                        await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: СТАТУС -> {stts}" });
-                                        UpdatePumpStatus(pump, stts);
-                                        reaedVolume = await _pumpTest.ReadDose(pump.Address, true);
-                                        await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: ВЫДАННЫЙ ОБЪЕМ -> {reaedVolume}" });
-                                        if (reaedVolume != null)
-                                            pump.Deliver = reaedVolume;
-                                        else
-                                        {
-                                            if (Pumps.Contains(pump)) UpdatePumpStatus(pump, null);
-                                            continue;
-                                        }
-                                    }
-                                    #endregion
-
-                                    #region PipeType
-                                    var pipe = await _pumpTest.ReadParamRequest(pump.Address, 1);
-                                    await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: ТИП ГИДРОВЕТВИ -> {pipe}" });
-                                    if (pipe != null)
-                                    {
-                                        pump.PipeType = (pipe == 161);
-                                        Debug.WriteLine("begin");
-                                        if (pump.PipeType != true)
-                                        {
-                                            var ratio = await _pumpTest.ReadParamRequest(pump.Address, 2);
-                                            await _writeLorrerenLog(EventType.Debug, new string[] { $".....ТЕКУЩИЙ ЮСТИРОВОЧНЫЙ КОЭФФИЦИЕНТ -> {ratio}" });
-                                            if (ratio != null)
-                                                pump.SetRatio(0, ratio.Value);
-                                        }
-                                        else
-                                        {
-                                            var ratio_0 = await _pumpTest.ReadParamRequest(pump.Address, 186);
-                                            await _writeLorrerenLog(EventType.Debug, new string[] { $".....ТЕКУЩИЙ ЮСТИРОВОЧНЫЙ КОЭФФИЦИЕНТ (гидроветвь 1)-> {ratio_0}" });
-                                            if (ratio_0 != null)
-                                                pump.SetRatio(0, ratio_0.Value);
-
-                                            var ratio_1 = await _pumpTest.ReadParamRequest(pump.Address, 187);
-                                            await _writeLorrerenLog(EventType.Debug, new string[] { $".....ТЕКУЩИЙ ЮСТИРОВОЧНЫЙ КОЭФФИЦИЕНТ (гидроветвь 2)-> {ratio_1}" });
-                                            if (ratio_1 != null)
-                                                pump.SetRatio(1, ratio_1.Value);
-                                        }
-                                    }
-                                    else
-                                    {
-                                        await Task.Delay(3000);
-                                        stts = await _pumpTest.ReadStatus(pump.Address);
-                                        await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: СТАТУС -> {stts}" });
-                                        UpdatePumpStatus(pump, stts);
-                                        pipe = await _pumpTest.ReadParamRequest(pump.Address, 1);
-                                        await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: ТИП ГИДРОВЕТВИ -> {pipe}" });
-                                        if (pipe != null)
-                                        {
-                                            pump.PipeType = (pipe == 161);
-                                            if (pump.PipeType != true)
-                                            {
-                                                var ratio = await _pumpTest.ReadParamRequest(pump.Address, 2);
-                                                await _writeLorrerenLog(EventType.Debug, new string[] { $"....ТЕКУЩИЙ ЮСТИРОВОЧНЫЙ КОЭФФИЦИЕНТ -> {ratio}" });
-                                                if (ratio != null)
-                                                    pump.SetRatio(0, ratio.Value);
-                                            }
-                                            else
-                                            {
-                                                var ratio_0 = await _pumpTest.ReadParamRequest(pump.Address, 186);
-                                                await _writeLorrerenLog(EventType.Debug, new string[] { $"....ТЕКУЩИЙ ЮСТИРОВОЧНЫЙ КОЭФФИЦИЕНТ (гидроветвь 1)-> {ratio_0}" });
-                                                if (ratio_0 != null)
-                                                    pump.SetRatio(0, ratio_0.Value);
-
-                                                var ratio_1 = await _pumpTest.ReadParamRequest(pump.Address, 187);
-                                                await _writeLorrerenLog(EventType.Debug, new string[] { $"....ТЕКУЩИЙ ЮСТИРОВОЧНЫЙ КОЭФФИЦИЕНТ (гидроветвь 2)-> {ratio_1}" });
-                                                if (ratio_1 != null)
-                                                    pump.SetRatio(1, ratio_1.Value);
-                                            }
-                                        }
-                                        else
-                                        {
-                                            if (Pumps.Contains(pump)) UpdatePumpStatus(pump, null);
-                                            continue;
-                                        }
-                                    }
-                                    #endregion
-                                    if (!pump.TotalReceived)
-                                    {
-                                        #region TotalZero
-                                        var resetTotal = await _pumpTest.WriteParamRequest(pump.Address, 12020, 0);
-                                        await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: ОБНУЛЕНИЕ ОБЩЕГО ОБЪЕМА -> {resetTotal}" });
-                                        #endregion
-
-                                        #region TotalZeroValidation
-
-                                        var syncTotalVolume = await _pumpTest.SyncTotal(pump.Address);
-                                        await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: СИНХРОНИЗАЦИЯ -> {syncTotalVolume}" });
-                                        if (syncTotalVolume == null)
-                                        {
-                                            if (Pumps.Contains(pump)) UpdatePumpStatus(pump, null);
-                                            continue;
-                                        }
-                                        #endregion
-                                        #region TotalValue
-                                        var readTotal = await _pumpTest.ReadTotal(pump.Address);
-                                        await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: ОБЩИЙ ОБЪЕМ -> {readTotal}" });
-                                        if (readTotal != null)
-                                            pump.Total = readTotal.Value.ToString("0,00");
-                                        else
-                                        {
-                                            if (Pumps.Contains(pump)) UpdatePumpStatus(pump, null);
-                                            continue;
-                                        }
-                                        #endregion
-
-                                        #region TotalMassStatus
-                                        var readTotalMassStatus = await _pumpTest.ReadTotalValidation(pump.Address);
-                                        await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: ОБЩИЙ ОБЪЕМ -> {readTotalMassStatus}" });
-                                        pump.TotalReceived = (readTotalMassStatus != null);
-
-                                        #endregion
-                                    }
-
-                                    pump.ErrorMask = null;
-                                    if (stts == LorrerenStatus.ISSUE || stts == LorrerenStatus.ISSUE_COMPLITE_NORM || stts == LorrerenStatus.ISSUE_COMPLITE_OVF)
-                                    {
-                                        #region Err mask
-                                        var err = await _pumpTest.ReadParamRequest(pump.Address, 5);
-                                        await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: СТАТУСЫ/ОШИБКИ -> {err}" });
-                                        if (err != null)
-                                            pump.ErrorMask = _restructBits(err.Value);
-                                        else
-                                        {
-                                            if (Pumps.Contains(pump)) UpdatePumpStatus(pump, null);
-                                            continue;
-                                        }
-                                        #endregion
-                                    }
-
-                                    if (pump.TotalReceived == true)
-                                    {
-
-                                    }
-                                    else if (!ShowNozzleManagerPanel)
-                                        break;
-                                    else
-                                    {
-                                        Debug.WriteLine("1 net");
-                                        await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: ЗАВЕРШЕНИЕ ЧТЕНИЯ ТРК {pump.Address}" });
-                                        continue;
-                                    }
-
-                                    #region Volume const
-                                    var volumeConstant = await _pumpTest.ReadVolumeConstant(pump.Address);
-                                    await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: КОНСТАНТА ОБЪЕМА -> {volumeConstant}" });
-                                    if (volumeConstant != null)
-                                        pump.VolumeConstant = ((Int32)(volumeConstant * 1000)).ToString();
-                                    else
-                                    {
-                                        if (Pumps.Contains(pump)) UpdatePumpStatus(pump, null);
-                                        continue;
-                                    }
-                                    #endregion
-
-                                    await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: ЗАВЕРШЕНИЕ ЧТЕНИЯ ТРК {pump.Address}" });
-                                }
-
-                                if (CancellationToken.IsCancellationRequested)
-                                {
-                                    await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: ЗАВЕРШЕНИЕ ПРОЦЕССА ПОЛЛИНГА ..." });
-                                    if (_pumpTest.IsConnected())
-                                    {
-                                        _pumpTest.Disconnect();
-                                        await _writeLorrerenLog(EventType.Debug, new string[] { $"Отключение от порта ..." });
-                                    }
-                                    _pumpTest.Dispose();
-
-                                    foreach (var pump in Pumps.ToList())
-                                    {
-                                        pump.PipeType = null;
-                                        pump.Total = null;
-                                        pump.TotalReceived = false;
-                                        pump.TotalVolume = null;
-                                        pump.Status = null;
-                                        pump.Ratios = new int?[2];
-                                    }
-
-                                    return;
-                                }
-                                await Task.Delay(500);
-                            }
-                        }
-
-                        await _writeLorrerenLog(EventType.Debug, new string[] { $"NovaTest: Не удалось подключиться к порту {SelectedPort}" });
-                        Messagebox.Show("Связь", "Не удалось связаться с устройством", MessageBoxButton.OK, Messagebox.MessageType.Error);
-                        IsPoolChecked = false;
-                        return;
-                    });
+                    await Task.Run(im);
                 }
                 else
                 {

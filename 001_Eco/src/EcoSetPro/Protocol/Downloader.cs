@@ -831,4 +831,93 @@ namespace Eco.Models.Downloader
             return null;
         }
     }
+    public enum PROT_TYPE
+    {
+        PROT_LORREREN,
+        SANKI_PROT
+    }
+
+    public enum DOWNLOADER_STATE
+    {
+        IDLE,
+        WRITE,
+        VERIFY,
+        ERROR,
+        SUCCESS
+    }
+
+    public enum DownloaderCheckerResult
+    {
+        APLLYED,
+        NOT_APPLAYED,
+        NO_LINK
+    }
+
+    class CRC16
+    {
+        // CRC-16 (полином 0x1021, начальное значение 0), передается младшим байтом вперед
+        public static int Updcrc(byte[] buf, int offset, int length)
+        {
+            int crc = 0;
+            for (int i = 0; i < length; i++)
+            {
+                crc ^= buf[offset + i] << 8;
+                for (int j = 0; j < 8; j++)
+                    crc = (crc & 0x8000) != 0 ? ((crc << 1) ^ 0x1021) & 0xFFFF : (crc << 1) & 0xFFFF;
+            }
+            return crc;
+        }
+    }
+
+    class SankiHelper
+    {
+        // CRC-16 (полином 0xA001, начальное значение 0) протокола SANKI
+        public static int SankiCalcCrc(byte[] buf, int offset, int length)
+        {
+            int crc = 0;
+            for (int i = 0; i < length; i++)
+            {
+                crc ^= buf[offset + i];
+                for (int j = 0; j < 8; j++)
+                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xA001 : crc >> 1;
+            }
+            return crc;
+        }
+
+        // Отправка запроса SANKI (DLE STX ... DLE ETX) и прием ответа до DLE ETX; порт после обмена закрыт
+        public static string SankiSendReceive(SerialPort sp, byte[] buf, int length)
+        {
+            try
+            {
+                sp.ReadTimeout = 1000;
+                sp.Open();
+                sp.DtrEnable = true;
+                sp.DiscardInBuffer();
+                sp.Write(buf, 0, length);
+            }
+            catch
+            {
+                return "Ошибка открытия COM порта";
+            }
+            try
+            {
+                int prev = 0;
+                while (true)
+                {
+                    int b = sp.ReadByte();
+                    if (prev == 16 && b == 3)
+                        return null;
+                    prev = b;
+                }
+            }
+            catch
+            {
+                return "Нет ответа от устройства";
+            }
+            finally
+            {
+                sp.Close();
+            }
+        }
+    }
 }

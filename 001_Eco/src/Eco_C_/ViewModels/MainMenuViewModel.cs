@@ -442,25 +442,6 @@ namespace Eco.ViewModels
             else
                 return null;
         }
-
-        internal static int jd(EcoConfigurationModel.DeviceType d)
-        {
-            switch (d)
-            {
-                case EcoConfigurationModel.DeviceType.phantom:
-                    return 0;
-                case EcoConfigurationModel.DeviceType.pzk432:
-                    return 1;
-                case EcoConfigurationModel.DeviceType.lorreren:
-                    return 2;
-                case EcoConfigurationModel.DeviceType.lorreren_shell:
-                    return 3;
-                case EcoConfigurationModel.DeviceType.phantom_shell:
-                    return 4;
-                default:
-                    throw new ArgumentOutOfRangeException();
-            }
-        }
     }
 
     public class ErrorDescriptionVM : Prism.Mvvm.BindableBase

@@ -78,28 +78,27 @@ namespace Eco.ViewModels
         {
             switch(Event.EvtType)
             {
-                case EventTypes.AddDevNoErr:
-                case EventTypes.DelDevNoErr:
-                case EventTypes.FwUpdateNoErr:
-                case EventTypes.FwUpdateErr:
-                case EventTypes.Change:
-                case EventTypes.PowerOnNoErr:
+                case EventTypes.EVT_ADD_DEVICE_SUCCESS:
+                case EventTypes.EVT_REMOVE_DEVICE_SUCCESS:
+                case EventTypes.EVT_UPDATE_SOFTWARE_START:
+                case EventTypes.EVT_UPDATE_SOFTWARE_END:
+                case EventTypes.EVT_CHANGE_PARAMETERS_SUCCCESS:
                     return Brushes.Aquamarine;
-                case EventTypes.AddDevErr:
-                case EventTypes.DelDevErr:
-                case EventTypes.Error:
-                case EventTypes.ErrorSafe:
-                case EventTypes.ChangeErr:
-                case EventTypes.CanErrorDead:
-                case EventTypes.PowerOnWhileTransactionOpenned:
-                case EventTypes.EcoConfigError:
+                case EventTypes.EVT_ADD_DEVICE_FAIL:
+                case EventTypes.EVT_REMOVE_DEVICE_FAIL:
+                case EventTypes.EVT_ERROR_OCCURED:
+                case EventTypes.EVT_FATAL_ERROR_OCCURED:
+                case EventTypes.EVT_CHANGE_PARAMETERS_FAIL:
+                case EventTypes.EVT_HARDWARE_ERROR_OCCURED:
+                case EventTypes.EVT_POWER_DOWN_DURING_FILIING:
+                case EventTypes.EVT_USER_ERROR_OCCURED:
                     return Brushes.Pink;
-                case EventTypes.ErrorReset:
+                case EventTypes.EVT_ERROR_RELEASE:
                     return Brushes.YellowGreen;
-                case EventTypes.PowerOn:
-                case EventTypes.PowerOff:
+                case EventTypes.EVT_POWER_ON:
+                case EventTypes.EVT_POWER_DOWN:
                     return Brushes.Yellow;
-                case EventTypes.Tamper:
+                case EventTypes.EVT_TAMPER_TRIGGER:
                     if (Event.TamperEvent.Alarm)
                         return Brushes.Pink;
                     return Brushes.YellowGreen;
@@ -115,29 +114,29 @@ namespace Eco.ViewModels
             var res = "";
             switch (Event.EvtType)
             {
-                case EventTypes.AddDevNoErr:
-                case EventTypes.AddDevErr:
-                case EventTypes.DelDevNoErr:
-                case EventTypes.DelDevErr:
+                case EventTypes.EVT_ADD_DEVICE_SUCCESS:
+                case EventTypes.EVT_ADD_DEVICE_FAIL:
+                case EventTypes.EVT_REMOVE_DEVICE_SUCCESS:
+                case EventTypes.EVT_REMOVE_DEVICE_FAIL:
                     res = string.Format("UID: {0}\r\n Тип устройства: {1}\r\nАппаратная версия: {2}\r\n Версия прошивки: {3}",
                         string.Join(" ", Event.Binding.UID.Select(a => a.ToString("X2"))),
                         GetDevType(Event.Binding.DevType),
                         Event.Binding.HardwareVersion,
                         Event.Binding.FirmwareVersion);
                     break;
-                case EventTypes.Error:
-                case EventTypes.ErrorSafe:
-                case EventTypes.ErrorReset:
+                case EventTypes.EVT_ERROR_OCCURED:
+                case EventTypes.EVT_FATAL_ERROR_OCCURED:
+                case EventTypes.EVT_ERROR_RELEASE:
                     res = string.Format("E-{0} ({1})",
                         Event.Error.ErrorCode,
                         GetErrorInfo(Event.Error.ErrorCode));
                     break;
-                case EventTypes.EcoConfigError:
+                case EventTypes.EVT_USER_ERROR_OCCURED:
                     res = string.Format("cmd {0}. Error: {1}",
                         Event.UserError.Cmd,
                         Event.UserError.Error);
                     break;
-                case EventTypes.CanErrorDead:
+                case EventTypes.EVT_HARDWARE_ERROR_OCCURED:
                     res = string.Format("UID: {0}\r\n Тип устройства: {1}\r\nrequest_msg_id: {2}\r\n response_msg_id: {3}\r\ndevice_ecode: {4}",
                         string.Join(" ", Event.CanError.Uid.Select(a => a.ToString("X2"))),
                         GetDevType(Event.CanError.DevType),
@@ -145,8 +144,8 @@ namespace Eco.ViewModels
                         Event.CanError.response_msg_id,
                         Event.CanError.device_ecode);
                     break;
-                case EventTypes.FwUpdateNoErr:
-                case EventTypes.FwUpdateErr:
+                case EventTypes.EVT_UPDATE_SOFTWARE_START:
+                case EventTypes.EVT_UPDATE_SOFTWARE_END:
                     res = string.Format("UID: {0}\r\n Тип устройства: {1}\r\nFirmwareVersionNew: {2}\r\n FirmwareVersionOld: {3}\r\nHardwareVersion: {4}\r\n Sign: {5} ",
                         string.Join(" ", Event.Update.UID.Select(a => a.ToString("X2"))),
                         GetDevType(Event.Update.DevType),
@@ -156,8 +155,8 @@ namespace Eco.ViewModels
                         Event.Update.Sign
                         );
                     break;
-                case EventTypes.Change:
-                case EventTypes.ChangeErr:
+                case EventTypes.EVT_CHANGE_PARAMETERS_SUCCCESS:
+                case EventTypes.EVT_CHANGE_PARAMETERS_FAIL:
                     res = string.Format("Номер параметра: {0}\r\n Пред. значение: {1}\r\n Новое значение: {2}",
                         Event.Param.ParameterNumber,
                         Event.Param.ParamValueIntOld,
@@ -173,17 +172,17 @@ namespace Eco.ViewModels
             var res = "";
             switch (Event.EvtType)
             {
-                case EventTypes.AddDevNoErr:
-                case EventTypes.AddDevErr:
-                case EventTypes.DelDevNoErr:
-                case EventTypes.DelDevErr:
+                case EventTypes.EVT_ADD_DEVICE_SUCCESS:
+                case EventTypes.EVT_ADD_DEVICE_FAIL:
+                case EventTypes.EVT_REMOVE_DEVICE_SUCCESS:
+                case EventTypes.EVT_REMOVE_DEVICE_FAIL:
                     res = "Ст. " + (Event.Binding.SideIndex == 0 ? "A" : "B");
                     if (Event.Binding.ChannelIndex != 0xff)
                         res += string.Format(" Рукав: {0}", Event.Binding.ChannelIndex % 6 + 1);
                     break;
-                case EventTypes.Error:
-                case EventTypes.ErrorSafe:
-                case EventTypes.ErrorReset:
+                case EventTypes.EVT_ERROR_OCCURED:
+                case EventTypes.EVT_FATAL_ERROR_OCCURED:
+                case EventTypes.EVT_ERROR_RELEASE:
                     if (Event.Error.SideIndex != 0xff)
                     {
                         res = "Ст. " + (Event.Error.SideIndex == 0 ? "A" : "B");
@@ -203,55 +202,55 @@ namespace Eco.ViewModels
             string descr;
             switch (Event.EvtType)
             {
-                case EventTypes.AddDevErr:
+                case EventTypes.EVT_ADD_DEVICE_FAIL:
                     descr = "Ошибка добавления устройства";
                     break;
-                case EventTypes.AddDevNoErr:
+                case EventTypes.EVT_ADD_DEVICE_SUCCESS:
                     descr = "Добавление устройства";
                     break;
-                case EventTypes.DelDevNoErr:
+                case EventTypes.EVT_REMOVE_DEVICE_SUCCESS:
                     descr = "Удаление устройства";
                     break;
-                case EventTypes.DelDevErr:
+                case EventTypes.EVT_REMOVE_DEVICE_FAIL:
                     descr = "Ошибка удаления устройства";
                     break;
-                case EventTypes.Error:
+                case EventTypes.EVT_ERROR_OCCURED:
                     descr = "Ошибка";
                     break;
-                case EventTypes.ErrorSafe:
+                case EventTypes.EVT_FATAL_ERROR_OCCURED:
                     descr = "Ошибка оборудования";
                     break;
-                case EventTypes.ErrorReset:
+                case EventTypes.EVT_ERROR_RELEASE:
                     descr = "Сброс ошибки";
                     break;
-                case EventTypes.PowerOn:
+                case EventTypes.EVT_POWER_ON:
                     descr = "Включение питания контроллера";
                     break;
-                case EventTypes.PowerOff:
+                case EventTypes.EVT_POWER_DOWN:
                     descr = "Выключение питание контроллера";
                     break;
-                case EventTypes.PowerOnWhileTransactionOpenned:
+                case EventTypes.EVT_POWER_DOWN_DURING_FILIING:
                     descr = "Выключение питание контроллера c открытой транзакцией";
                     break;
-                case EventTypes.FwUpdateNoErr:
+                case EventTypes.EVT_UPDATE_SOFTWARE_START:
                     descr = "Начало обновления устройства";
                     break;
-                case EventTypes.FwUpdateErr:
+                case EventTypes.EVT_UPDATE_SOFTWARE_END:
                     descr = "Завершение обновления устройства";
                     break;
-                case EventTypes.EcoConfigError:
+                case EventTypes.EVT_USER_ERROR_OCCURED:
                     descr = "Ошибка EcoCondig";
                     break;
-                case EventTypes.CanErrorDead:
+                case EventTypes.EVT_HARDWARE_ERROR_OCCURED:
                     descr = "Ошибка шины CAN";
                     break;
-                case EventTypes.Change:
+                case EventTypes.EVT_CHANGE_PARAMETERS_SUCCCESS:
                     descr = "Изменение параметра";
                     break;
-                case EventTypes.ChangeErr:
+                case EventTypes.EVT_CHANGE_PARAMETERS_FAIL:
                     descr = "Ошибка изменения параметра";
                     break;
-                case EventTypes.Tamper:
+                case EventTypes.EVT_TAMPER_TRIGGER:
                     if (Event.TamperEvent.Alarm)
                         descr = String.Format("Открытие корпуса. Датчик №{0}", Event.TamperEvent.Index + 1);
                     else

@@ -128,7 +128,7 @@ namespace Eco.Models.Pump
         /// <param name="address">Сетевой адрес</param>
         /// <param name="index">Индекс команды</param>
         /// <returns></returns>
-        public (bool success, string msg, LorrerenEvent evt) GetEvent(int address, int index = 0)
+        public (bool Ok, string Error, LorrerenEvent Event) GetEvent(int address, int index = 0)
         {
             var message = new byte[10];
             message[0] = 0x5E;
@@ -225,7 +225,7 @@ namespace Eco.Models.Pump
         /// </summary>
         /// <param name="address">Сетевой адрес ТРК</param>
         /// <returns>Выдержка \ отсутсвие выдержки \ статус неавторизован сданный успех</returns>
-        public (bool success, string msg, LorrerenStatus status) GetStatus(int address)
+        public (bool Ok, string Error, LorrerenStatus Status) GetStatus(int address)
         {
             var message = new byte[10];
             message[0] = 0x31;
@@ -238,7 +238,7 @@ namespace Eco.Models.Pump
                 {
                     if (len == 3 || len == 2)
                     {
-                        if (slen == 3)
+                        if (len == 3)
                         {
                             if (rbuf[0] == 0x34)
                             {
@@ -273,7 +273,7 @@ namespace Eco.Models.Pump
         /// </summary>
         /// <param name="address">Сетевой адрес ТРК</param>
         /// <returns></returns>
-        public (bool success, string msg, LorrerenTransactionInfo res) FullTransactionReq(int address)
+        public (bool Ok, string Error, LorrerenTransactionInfo Transaction) FullTransactionReq(int address)
         {
             var message = new byte[10];
             message[0] = 0x35;
@@ -298,7 +298,7 @@ namespace Eco.Models.Pump
         /// </summary>
         /// <param name="address">Сетевой адрес ТРК</param>
         /// <returns>Общая сумма которая прошла по ТРК Объем</returns>
-        public (bool success, string msg, long summ) TotalRequest(int address)
+        public (bool Ok, string Error, long Total) TotalRequest(int address)
         {
             var message = new byte[10];
 
@@ -323,7 +323,7 @@ namespace Eco.Models.Pump
         /// <param name="address">Сетевой адрес ТРК</param>
         /// <param name="paramNumber">Номер параметра</param>
         /// <returns> Значение параметра </returns>
-        public (bool success, string msg, int? value) ReadParamRequest(int address, int paramNumber)
+        public (bool Ok, string Error, int? Value) ReadParamRequest(int address, int paramNumber)
         {
             var message = new byte[10];
             message[0] = 0x5A;
@@ -343,7 +343,7 @@ namespace Eco.Models.Pump
             }
             return (false, $"Нет ответа от запрашиваемого устройства. Адрес: {address}. {msg}", null);
         }
-        public (bool success, string msg, byte[] data) ReadParamRequestArrType(int address, int paramNumber)
+        public (bool Ok, string Error, byte[] Data) ReadParamRequestArrType(int address, int paramNumber)
         {
             var message = new byte[10];
             message[0] = 0x5A;
@@ -363,7 +363,7 @@ namespace Eco.Models.Pump
             return (false, $"Нет ответа от запрашиваемого устройства. Адрес: {address}. {msg}", null);
         }
 
-        public (bool success, string msg, string uid) GetChipUID(int address)
+        public (bool Ok, string Error, string ChipID) GetChipUID(int address)
         {
             var message = new byte[10];
             message[0] = 0x5A;
@@ -393,7 +393,7 @@ namespace Eco.Models.Pump
             return (false, $"Нет ответа от запрашиваемого устройства. Адрес: {address}. {msg}", null);
         }
 
-        public (bool success, string msg, string type) GetType(int address)
+        public (bool Ok, string Error, string pumpType) GetType(int address)
         {
             var message = new byte[10];
             message[0] = 0x37;
@@ -429,7 +429,7 @@ namespace Eco.Models.Pump
         /// <param name="paramValue">Записываемое значение</param>
         /// <param name="password">Пароль для записи</param>
         /// <returns></returns>
-        public (bool success, string msg) WriteParamRequest(int address, int paramNumber, int paramValue, byte[] password)
+        public (bool Ok, string Error) WriteParamRequest(int address, int paramNumber, int paramValue, byte[] password)
         {
             var message = new byte[50];
             message[0] = 0x5B;
@@ -443,7 +443,7 @@ namespace Eco.Models.Pump
                     return (true, null);
             return (false, $"Нет ответа от запрашиваемого устройства. Адрес: {address}. {msg}");
         }
-        public (bool success, string msg) WriteParamRequestArrType(int address, int paramNumber, byte[] paramValue, byte[] password)
+        public (bool Ok, string Error) WriteParamRequestArrType(int address, int paramNumber, byte[] paramValue, byte[] password)
         {
             if (paramValue == null || paramValue.Length == 0)
                 return (false, "Значение параметра не может быть пустым");
@@ -461,7 +461,7 @@ namespace Eco.Models.Pump
                     return (true, null);
             return (false, $"Нет ответа от запрашиваемого устройства. Адрес: {address}. {msg}");
         }
-        public (bool success, string msg) WriteTotal(int address, int totalValue)
+        public (bool Ok, string Error) WriteTotal(int address, int totalValue)
         {
             var message = new byte[9];
             message[0] = 0x4A;
@@ -481,7 +481,7 @@ namespace Eco.Models.Pump
         /// Запрос ID устройства
         /// </summary>
         /// <returns>ID устройства (если ID отсутсвует - null)</returns>
-        public (bool success, string msg, int? id) ReadID()
+        public (bool Ok, string Error, int? Id) ReadID()
         {
             byte ck = 0;
             int l = 0;
@@ -528,7 +528,7 @@ namespace Eco.Models.Pump
         /// <param name="id"></param>
         /// <param name="idx"></param>
         /// <returns></returns>
-        public (bool success, string msg, int id, int? idx) ReadAddressByID(int id, int idx)
+        public (bool Ok, string Error, int Adr, int? Type) ReadAddressByID(int id, int idx)
         {
             var buf = new byte[10];
             LorrerenHelper.Int2Ascii(buf, 0, id, 4);
@@ -586,7 +586,7 @@ namespace Eco.Models.Pump
         /// <param name="address"></param>
         /// <param name="mode"></param>
         /// <returns></returns>
-        public (bool success, string msg) WriteAddressByID(int id, int idx, int address, int mode)
+        public (bool Ok, string Error) WriteAddressByID(int id, int idx, int address, int mode)
         {
             var buf = new byte[10];
             LorrerenHelper.Int2Ascii(buf, 0, id, 4);
@@ -626,7 +626,7 @@ namespace Eco.Models.Pump
             return (false, msg);
         }
 
-        public (bool success, string msg, int dose) ReadDose(int address)
+        public (bool Ok, string Error, int Dose) ReadDose(int address)
         {
             var buf = new byte[10];
             buf[0] = (byte)'X';
@@ -641,7 +641,7 @@ namespace Eco.Models.Pump
                 return (false, msg, default);
         }
 
-        public (bool success, string msg) SetPrice(int address, int price)
+        public (bool Ok, string Error) SetPrice(int address, int price)
         {
             var buf = new byte[10];
             buf[0] = (byte)'Q';
@@ -666,7 +666,7 @@ namespace Eco.Models.Pump
                 return (false, msg);
         }
 
-        public (bool success, string msg) SetMoney(int address, int money)
+        public (bool Ok, string Error) SetMoney(int address, int money)
         {
             var buf = new byte[10];
             buf[0] = (byte)'S';
@@ -682,7 +682,7 @@ namespace Eco.Models.Pump
                 return (false, msg);
         }
 
-        public (bool success, string msg) SetVolume(int address, int volume)
+        public (bool Ok, string Error) SetVolume(int address, int volume)
         {
             var buf = new byte[10];
             buf[0] = (byte)'T';
@@ -698,28 +698,28 @@ namespace Eco.Models.Pump
                 return (false, msg);
         }
 
-        public (bool success, string msg) Sanction(int address)
+        public (bool Ok, string Error) Sanction(int address)
         {
             return SendCmd(address, LorrerenCommands.SANCTION);
         }
-        public (bool success, string msg) Reset(int address)
+        public (bool Ok, string Error) Reset(int address)
         {
             return SendCmd(address, LorrerenCommands.RESET);
         }
-        public (bool success, string msg) Confirm(int address)
+        public (bool Ok, string Error) Confirm(int address)
         {
             return SendCmd(address, LorrerenCommands.CONFIRM);
         }
-        public (bool success, string msg) Leaving(int address)
+        public (bool Ok, string Error) Leaving(int address)
         {
             return SendCmd(address, LorrerenCommands.LEAVING);
         }
-        public (bool success, string msg) Start(int address)
+        public (bool Ok, string Error) Start(int address)
         {
             return SendCmd(address, LorrerenCommands.START);
         }
 
-        public (bool success, string msg, EuInfo info) GetEUInfo(int address, int eu_idx)
+        public (bool Ok, string Error, EuInfo Info) GetEUInfo(int address, int eu_idx)
         {
             var buf = new byte[10];
             buf[0] = 0x5a;
@@ -765,7 +765,7 @@ namespace Eco.Models.Pump
                 return (false, msg, default);
         }
 
-        public (bool success, string msg) SwitchEuToFirmwareUpdateMode(int address, int eu_idx, byte[] password)
+        public (bool Ok, string Error) SwitchEuToFirmwareUpdateMode(int address, int eu_idx, byte[] password)
         {
             var buf = new byte[100];
             buf[0] = 0x5b;
@@ -784,7 +784,7 @@ namespace Eco.Models.Pump
                 return (false, msg);
         }
 
-        public (bool success, string msg) EuApplyFirmware(int address, int eu_idx)
+        public (bool Ok, string Error) EuApplyFirmware(int address, int eu_idx)
         {
             var buf = new byte[10];
             buf[0] = 0x5a;
@@ -802,7 +802,7 @@ namespace Eco.Models.Pump
                 return (false, msg);
         }
 
-        public (bool success, string msg) EuSetStartAddress(int address, int eu_idx, int start_address, int length)
+        public (bool Ok, string Error) EuSetStartAddress(int address, int eu_idx, int start_address, int length)
         {
             var buf = new byte[10 + 10 + 8 + 2];
             buf[0] = 0x5a;
@@ -826,7 +826,7 @@ namespace Eco.Models.Pump
                 return (false, msg);
         }
 
-        public (bool success, string msg) EuWriteFirmwareBlock(int address, int eu_idx, byte[] fw_data)
+        public (bool Ok, string Error) EuWriteFirmwareBlock(int address, int eu_idx, byte[] fw_data)
         {
             var buf = new byte[128];
             buf[0] = 0x5a;

@@ -11,11 +11,9 @@ using Eco.Models.Analizer;
 using Eco.Models.Config;
 using Eco.Models.Parameters;
 using Eco.Resources.Controls;
-using EcoConfigurationModel.Devices;
 using FirmwareSerializer;
 using Newtonsoft.Json;
 using Prism.Commands;
-using Prism.Events;
 using Prism.Mvvm;
 using PdfCreator = Eco.Models.PdfCreator;
 using DeviceConfiguration = Eco.Models.DeviceConfiguration;
@@ -81,7 +79,7 @@ namespace Eco.ViewModels
                         });
 
 
-                    if (result1.Status)
+                    if (result1.res)
                     {
                         Controller.ReloadAdjustParameters();
 
@@ -94,7 +92,7 @@ namespace Eco.ViewModels
                             });
 
 
-                        if (resultAdjust.Status)
+                        if (resultAdjust.res)
                         {
                             EcoConfiguration = new PumpConfigModel();
                             EcoConfiguration.DeviceConfiguration = result.Configuration;
@@ -109,20 +107,20 @@ namespace Eco.ViewModels
 
                             var dt = await Controller.GetDateTime(SelectedPort, int.Parse(SelectedBaud), SelectedDeviceAddress);
 
-                            if (dt.Status && (Math.Abs((DateTime.Now - dt.DateTime).TotalMinutes) > 3))
+                            if (dt.result && (Math.Abs((DateTime.Now - dt.time).TotalMinutes) > 3))
                             {
                                 if (Messagebox.Show(mbCaption,
-                                    $"Текущее время в контроллере: {dt.DateTime:yyyy-MM-dd HH:mm}.\r\nСкорректировать время?",
+                                    $"Текущее время в контроллере: {dt.time:yyyy-MM-dd HH:mm}.\r\nСкорректировать время?",
                                     MessageBoxButton.YesNo, MessageType.ConfirmationWithYesNo) == MessageBoxResult.Yes)
                                 {
                                     var resultc = await Controller.CorrectDateTime(SelectedPort, int.Parse(SelectedBaud), SelectedDeviceAddress,
                                         Password);
-                                    if (resultc.Status)
+                                    if (resultc.result)
                                         Messagebox.Show(mbCaption,
                                             "Коррекция времени произведена успешно",
                                             MessageBoxButton.OK, MessageType.Information);
                                     else
-                                        Messagebox.Show(mbCaption, resultc.Error,
+                                        Messagebox.Show(mbCaption, resultc.description,
                                             MessageBoxButton.OK, MessageType.Error);
                                 }
                             }
@@ -130,11 +128,11 @@ namespace Eco.ViewModels
 
                         }
                         else
-                            Messagebox.Show(mbCaption, resultAdjust.Error, MessageBoxButton.OK,
+                            Messagebox.Show(mbCaption, resultAdjust.answer, MessageBoxButton.OK,
                                 MessageType.Error);
                     }
                     else
-                        Messagebox.Show(mbCaption, result1.Error, MessageBoxButton.OK,
+                        Messagebox.Show(mbCaption, result1.answer, MessageBoxButton.OK,
                             MessageType.Error);
                 }
                 else
@@ -334,7 +332,7 @@ namespace Eco.ViewModels
                                 });
 
 
-                            if (param_write_result.Status)
+                            if (param_write_result.res)
                             {
 
                                 await Controller.WaitForReboot(SelectedPort, int.Parse(SelectedBaud), SelectedDeviceAddress, 8,
@@ -370,13 +368,13 @@ namespace Eco.ViewModels
                                             new[] { 162, 186, 187 }.Contains(a.DeviceParameterNumber)).ToList()
                                         .ForEach(a => a.IsReadOnly = true);
 
-                                    if (param_write_result.Status)
+                                    if (param_write_result.res)
                                         Messagebox.Show(mbCaption,
                                             "Конфигурация успешно записана", MessageBoxButton.OK,
                                             MessageType.Information);
                                     else
                                         Messagebox.Show(mbCaption,
-                                            param_write_result.Error, MessageBoxButton.OK,
+                                            param_write_result.answer, MessageBoxButton.OK,
                                             MessageType.Error);
                                 }
                                 else
@@ -386,7 +384,7 @@ namespace Eco.ViewModels
                             }
                             else
                                 Messagebox.Show(mbCaption,
-                                    param_write_result.Error, MessageBoxButton.OK,
+                                    param_write_result.answer, MessageBoxButton.OK,
                                     MessageType.Error);
                         }
                     }
@@ -402,7 +400,24 @@ namespace Eco.ViewModels
             });
         }
 
+        private void ToPdf(string path, IEnumerable<Parameter> paramList, IEnumerable<Parameter> adjustParamList)
+        {
+            var pdf = new PdfCreator();
+            pdf.AddTable("Параметры", paramList);
+            pdf.AddTable("Юстировочные параметры", adjustParamList);
+            pdf.Save(path);
+        }
+
         #region EcoRedactor
+
+        private void InitConfigurationEco5()
+        {
+            Eco5Configuration = new Eco5ConfigurationVM { Devices = new System.Collections.ObjectModel.ObservableCollection<Eco5DeviceBaseVM>() };
+            ReadConfigurationEco5SpinnerVis = Visibility.Collapsed;
+            WriteConfigurationEco5SpinnerVis = Visibility.Collapsed;
+            SetAddressesEco5SpinnerVis = Visibility.Collapsed;
+            FindNewDevicesEco5SpinnerVis = Visibility.Collapsed;
+        }
 
         public DelegateCommand ReadConfigurationEco5Command { get; set; }
         public Visibility ReadConfigurationEco5SpinnerVis
@@ -450,6 +465,12 @@ namespace Eco.ViewModels
 
 
         #endregion
+
+        public Eco5DeviceBaseVM SelectedDevice
+        {
+            get { return _selectedDevice; }
+            set { _selectedDevice = value; RaisePropertyChanged("SelectedDevice"); RaisePropertyChanged("SelectedDeviceStatusBackground"); }
+        }
 
         public SolidColorBrush SelectedDeviceStatusBackground
         {

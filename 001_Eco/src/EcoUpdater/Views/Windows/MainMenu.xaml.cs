@@ -1,6 +1,5 @@
 using Eco.ViewModels;
 using System.ComponentModel;
-using System.Runtime.Remoting.Channels;
 using System.Windows;
 using System.Windows.Input;
 using static Eco.ViewModels.MainMenuViewModel;

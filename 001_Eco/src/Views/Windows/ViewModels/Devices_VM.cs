@@ -88,7 +88,7 @@ class Eco5CuDeviceVM : Eco5DeviceBaseVM
 	{
 		return new DeviceInfo()
 		{
-			DevType = DeviceType.Cu5,
+			DevType = DeviceType.CentralUnit,
 			PuMode = SingleSide ? 1 : 0,
 			ChannelIndex = 0,
 			Uid = Uid
@@ -192,7 +192,7 @@ class Eco5EuDeviceVM : Eco5DeviceBaseVM
 	{
 		return new DeviceInfo()
 		{
-			DevType = DeviceType.Cu5,
+			DevType = DeviceType.CentralUnit,
 			PuMode = SingleSide ? 1 : 0,
 			ChannelIndex = _euIndex,
 			SideIndex = _euIndex == null ? null : 0,
@@ -277,7 +277,7 @@ class Eco5SensorDeviceVM : Eco5DeviceBaseVM
 	{
 		return new DeviceInfo()
 		{
-			DevType = DeviceType.Fs,
+			DevType = DeviceType.Sensor,
 			SideIndex = _selectedSide == null ? null : _selectedSide,
 			ChannelIndex = _selectedSide == null ? null : _selectedSide * 6 + _selectedChannel,
 			PuMode = 0,
@@ -327,7 +327,7 @@ class Eco5DisplayDeviceVM : Eco5DeviceBaseVM
 	{
 		return new DeviceInfo()
 		{
-			DevType = DeviceType.Lcd,
+			DevType = DeviceType.Display,
 			ChannelIndex = null,
 			SideIndex = SideIndex,
 			Uid = Uid
@@ -379,7 +379,7 @@ class Eco5KeyboardDeviceVM : Eco5DeviceBaseVM
 	{
 		return new DeviceInfo()
 		{
-			DevType = DeviceType.Kbd,
+			DevType = DeviceType.Keyboard,
 			ChannelIndex = null,
 			SideIndex = SideIndex,
 			Uid = Uid

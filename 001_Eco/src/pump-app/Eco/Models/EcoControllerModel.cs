@@ -1,5 +1,5 @@
 using Eco.Models.Parameters;
-using Eco.Models.Pump.LorrerenAsync;
+using static Eco.Models.Pump.LorrerenAsync;
 using Eco.ViewModels;
 using EcoConfigurationModel;
 using System;
@@ -167,7 +167,7 @@ namespace Eco.Models
             return (false, "Превышено время ожидания перезапуска контроллера");
         }
 
-        public async Task<(bool, string, int)> ReadParameters(ObservableCollection<Parameter> list, string port, int baud, int address, Action<int, int> processed = null)
+        public async Task<(bool res, string answer, int data)> ReadParameters(ObservableCollection<Parameter> list, string port, int baud, int address, Action<int, int> processed = null)
         {
             try
             {
@@ -198,7 +198,7 @@ namespace Eco.Models
                                             Address = a,
                                             ChannelIndex = channel_index,
                                             Value = resutl.Item3.FirstOrDefault(b => b.Number == pp.DeviceParameterNumber + channel_index)?.ValueInt,
-                                            ParameterType = resutl.Item3.FirstOrDefault(b => b.Number == (pp.DeviceParameterNumber + channel_index))?.ParameterType ?? DeviceParameterType.Integer
+                                            ParameterType = resutl.Item3.FirstOrDefault(b => b.Number == (pp.DeviceParameterNumber + channel_index))?.ParameterType ?? DeviceParameterType.IntValue
                                         });
                                     channel_index++;
                                 }
@@ -209,7 +209,7 @@ namespace Eco.Models
                                 {
                                     Number = pp.DeviceParameterNumber,
                                     Value = resutl.Item3.FirstOrDefault(a => a.Number == pp.DeviceParameterNumber)?.ValueInt,
-                                    ParameterType = resutl.Item3.FirstOrDefault(a => a.Number == pp.DeviceParameterNumber)?.ParameterType ?? DeviceParameterType.Integer
+                                    ParameterType = resutl.Item3.FirstOrDefault(a => a.Number == pp.DeviceParameterNumber)?.ParameterType ?? DeviceParameterType.IntValue
                                 });
                             }
                         }
@@ -249,7 +249,7 @@ namespace Eco.Models
                                     {
                                         var total = await controller.ReadTotal(a.Item1);
                                         if (total.Item1)
-                                            result.Params.Add(new ParameterValue() { Address = a.Item1, ChannelIndex = a.Item2, Number = 119, ParameterType = DeviceParameterType.BCD, Value = (int)total.Item2 });
+                                            result.Params.Add(new ParameterValue() { Address = a.Item1, ChannelIndex = a.Item2, Number = 119, ParameterType = DeviceParameterType.IntValue, Value = (int)total.Item2 });
                                     }
                                 }
                             }
@@ -283,7 +283,7 @@ namespace Eco.Models
             return list.Where(b => b.Value.IsModified && b.Value.WarningPresent() != null).Select(a => a.Value.WarningPresent()).ToList();
         }
 
-        public async Task<(bool, string)> WriteParameters(ObservableCollection<Parameter> list, string port, int baud, int address, string password, bool only_modified, bool skip_write_errors, Action<int, int> processed = null)
+        public async Task<(bool res, string answer)> WriteParameters(ObservableCollection<Parameter> list, string port, int baud, int address, string password, bool only_modified, bool skip_write_errors = false, Action<int, int> processed = null)
         {
             if (!CheckPassword(password))
                 return (false, "Пароль должен состоять из 6 цифр");
@@ -374,7 +374,7 @@ namespace Eco.Models
             }
         }
 
-        public async Task<(bool, string)> ApplyNewAdjustRatio(string port, int baud, int address, string password, int volume, int? pipe_index)
+        public async Task<(bool res, string answer)> ApplyNewAdjustRatio(string port, int baud, int address, string password, int volume, int? pipe_index)
         {
             if (!CheckPassword(password))
                 return (false, "Пароль должен состоять из 6 цифр");
@@ -449,7 +449,7 @@ namespace Eco.Models
             }
         }
 
-        public async Task<(bool, string, DateTime)> GetDateTime(string port, int baud, int address)
+        public async Task<(bool result, string description, DateTime time)> GetDateTime(string port, int baud, int address)
         {
             try
             {
@@ -490,7 +490,7 @@ namespace Eco.Models
             }
         }
 
-        public async Task<(bool, string)> CorrectDateTime(string port, int baud, int address, string password)
+        public async Task<(bool result, string description)> CorrectDateTime(string port, int baud, int address, string password)
         {
             if (!CheckPassword(password))
                 return (false, "Пароль должен состоять из 6 цифр");
@@ -531,7 +531,7 @@ namespace Eco.Models
             }
         }
 
-        public async Task<(bool, string)> BroadcastShowID(string port, int baud, bool state)
+        public async Task<(bool res, string answer)> BroadcastShowID(string port, int baud, bool state)
         {
             try
             {
@@ -546,7 +546,7 @@ namespace Eco.Models
             }
         }
 
-        public async Task<(bool, string)> BroadcastTestDisplay(string port, int baud, bool state)
+        public async Task<(bool res, string answer)> BroadcastTestDisplay(string port, int baud, bool state)
         {
             try
             {
@@ -561,7 +561,7 @@ namespace Eco.Models
             }
         }
 
-        public async Task<(bool, string)> BroadcastShowTotals(string port, int baud, bool state)
+        public async Task<(bool res, string answer)> BroadcastShowTotals(string port, int baud, bool state)
         {
             try
             {
@@ -577,7 +577,7 @@ namespace Eco.Models
         }
 
 
-        public async Task<(bool, string)> BroadcastBacklLight(string port, int baud, bool state)
+        public async Task<(bool res, string answer)> BroadcastBacklLight(string port, int baud, bool state)
         {
             try
             {
@@ -592,7 +592,7 @@ namespace Eco.Models
             }
         }
 
-        public async Task<(bool, string)> BroadcastEnableBMU(string port, int baud, bool state)
+        public async Task<(bool res, string answer)> BroadcastEnableBMU(string port, int baud, bool state)
         {
             try
             {
@@ -607,7 +607,7 @@ namespace Eco.Models
             }
         }
 
-        public (bool, string, decimal) ValidateTotal(string newtotal)
+        public (bool res, string answer, decimal total) ValidateTotal(string newtotal)
         {
             if (string.IsNullOrEmpty(newtotal))
                 return (false, "Новое значение счётчика не указано.", Decimal.Zero);
@@ -619,7 +619,24 @@ namespace Eco.Models
             return (true, null, nt);
         }
 
-        public async Task<(bool, string, string)> GetChipID(string port, int baud, int address)
+        public async Task<(bool res, string answer)> WriteTotal(string port, int baud, int address, decimal total)
+        {
+            try
+            {
+                if (string.IsNullOrEmpty(port))
+                    throw new Exception(ComPortNotSelected);
+                bool result = await new PumpService(port, baud).WriteTotal(address, (int)(total * 100));
+                if (result)
+                    return (true, null);
+                return (false, "Ошибка записи суммарного счётчика");
+            }
+            catch (Exception e)
+            {
+                return (false, e.Message);
+            }
+        }
+
+        public async Task<(bool res, string answer, string id)> GetChipID(string port, int baud, int address)
         {
             if (string.IsNullOrEmpty(port))
                 throw new Exception(ComPortNotSelected);
@@ -627,7 +644,7 @@ namespace Eco.Models
             return await controller.GetChipID(address);
         }
 
-        public async Task<(bool, string, string, int)> RequestOTP(string port, int baud, int address)
+        public async Task<(bool res, string answer, string id, int code)> RequestOTP(string port, int baud, int address)
         {
             int pin_param_id = 275;
 
@@ -649,7 +666,7 @@ namespace Eco.Models
             return (true, null, chipId.Item3, read_result.Params.First().Value.Value);
         }
 
-        public async Task<(bool, string, int)> UnicastReadID(string port, int baud)
+        public async Task<(bool res, string answer, int id)> UnicastReadID(string port, int baud)
         {
             try
             {
@@ -666,7 +683,7 @@ namespace Eco.Models
             }
         }
 
-        public async Task<(bool, string, int)> UnicastReadAddressByID(string port, int baud, int device_id, int channel_idx)
+        public async Task<(bool res, string answer, int addr)> UnicastReadAddressByID(string port, int baud, int device_id, int channel_idx)
         {
             try
             {
@@ -683,7 +700,7 @@ namespace Eco.Models
             }
         }
 
-        public async Task<(bool, string)> UnicastWriteAddressByID(string port, int baud, int device_id, int channel_idx, int address, int mode)
+        public async Task<(bool res, string answer)> UnicastWriteAddressByID(string port, int baud, int device_id, int channel_idx, int address, int mode)
         {
             try
             {
@@ -700,7 +717,7 @@ namespace Eco.Models
             }
         }
 
-        public (bool, string) ValidateConfigration(DeviceConfiguration configuration, string password)
+        public (bool Status, string Error) ValidateConfigration(DeviceConfiguration configuration, string password)
         {
             if (!CheckPassword(password))
                 return (false, "Пароль должен состоять из 6 цифр");
@@ -756,7 +773,7 @@ namespace Eco.Models
             return (true, null);
         }
 
-        public async Task<(bool, string, DeviceConfiguration)> ReadConfigration(string port, int baud, int default_address, Action<int,int> processed = null)
+        public async Task<(bool Status, string Error, DeviceConfiguration Configuration)> ReadConfigration(string port, int baud, int default_address, Action<int,int> processed = null)
         {
             try
             {
@@ -825,7 +842,7 @@ namespace Eco.Models
             }
         }
 
-        public async Task<(bool, string)> WriteConfiguration(string port, int baud, DeviceConfiguration configuration, string password, Action<int, int> processed = null)
+        public async Task<(bool Status, string Error)> WriteConfiguration(string port, int baud, DeviceConfiguration configuration, string password, Action<int, int> processed = null)
         {
             try
             {
@@ -919,7 +936,7 @@ namespace Eco.Models
 
         }
 
-        public async Task<(bool, string, int?)> GetDeviceVersion(string port, int baud, bool has_mirror, int address)
+        public async Task<(bool res, string answer, int? sw_ver)> GetDeviceVersion(string port, int baud, bool has_mirror, int address)
         {
             try
             {
@@ -939,7 +956,7 @@ namespace Eco.Models
             }
         }
 
-        public async Task<(bool, string)> ReadAllEvents(string port, int baud, int address, ObservableCollection<EventBaseVM> list, Action<int> processed = null)
+        public async Task<(bool Result, string Description)> ReadAllEvents(string port, int baud, int address, ObservableCollection<EventBaseVM> list, Action<int> processed = null)
         {
             try
             {

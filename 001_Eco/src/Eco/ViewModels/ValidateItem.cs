@@ -1,0 +1,4 @@
+namespace Eco.ViewModels
+{
+    public delegate void ValidateItem();
+}

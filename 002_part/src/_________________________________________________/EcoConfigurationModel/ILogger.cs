@@ -1,0 +1,7 @@
+namespace EcoConfigurationModel
+{
+    public interface ILogger
+    {
+        void AppendLine(string message);
+    }
+}
