@@ -112,7 +112,18 @@ namespace EcoConfig.Stubs
             thread.Start();
         }
 
-        public bool Has(int address) => address > 0 && (AddressA.Contains(address) || AddressB.Contains(address));
+        // Rewritten channel addresses take effect when the controller restarts; until then it answers on the old ones.
+        private int[] answering;
+
+        public bool Has(int address) => address > 0 && (answering ?? AddressA.Concat(AddressB).ToArray()).Contains(address);
+
+        private void Rewriting() => answering = answering ?? AddressA.Concat(AddressB).ToArray();
+
+        private void Restart()
+        {
+            Restarts++;
+            answering = null;
+        }
 
         public StandInChannel Channel(int address)
         {
@@ -278,6 +289,7 @@ namespace EcoConfig.Stubs
             else
             {
                 int adr = Num(body, 5, 3);
+                Rewriting();
                 side[idx % 6] = adr == 127 ? 0 : adr;
                 Modes[idx % 6] = body[8] - '0';
                 Ack();
@@ -460,8 +472,10 @@ namespace EcoConfig.Stubs
                 return;
             }
             Writes.Add((address, number, value));
+            if (number >= 20 && number < 32)
+                Rewriting();
             if (number == 999)
-                Restarts++;
+                Restart();
             else if (number == 98)
                 Clock = new DateTime(2000 + value / 10000, value / 100 % 100, value % 100, Clock.Hour, Clock.Minute, 0);
             else if (number == 99)
@@ -703,7 +717,7 @@ namespace EcoConfig.Stubs
                     }
                     break;
                 case ConfigCommands.HCP_RESTART_CONTROLLER:
-                    Restarts++;
+                    Restart();
                     EcoAnswer(new[] { (byte)ConfigResponses.HCP_OK });
                     break;
                 case ConfigCommands.HCP_GET_EVENT_LOG_QUANTITY:

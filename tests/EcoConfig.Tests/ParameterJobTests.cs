@@ -91,9 +91,14 @@ namespace EcoConfig.Tests
             c.Channel(1).Dose = 1000;
             c.Parameters[162] = 10125;
             var model = new EcoControllerModel();
-            model.ReloadAdjustParameters();
+            var result = (res: false, answer: "", data: 0);
 
-            var result = await model.ReadParameters(model.AdjustParamList, c.PortName, Controller.Baud, 1);
+            // the command reloads and reads at each press: a second read shows the same
+            for (int press = 0; press < 2; press++)
+            {
+                model.ReloadAdjustParameters();
+                result = await model.ReadParameters(model.AdjustParamList, c.PortName, Controller.Baud, 1);
+            }
 
             Assert.True(result.res, result.answer);
             Assert.Equal(1000, result.data);

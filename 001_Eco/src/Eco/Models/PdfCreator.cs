@@ -21,8 +21,9 @@ namespace Eco.Models
         public PdfCreator()
         {
             string family = OperatingSystem.IsWindows() ? "Arial" : "DejaVu Sans";
-            font = new XFont(family, 9, XFontStyle.Regular);
-            boldFont = new XFont(family, 11, XFontStyle.Bold);
+            var unicode = new XPdfFontOptions(PdfFontEncoding.Unicode);
+            font = new XFont(family, 9, XFontStyle.Regular, unicode);
+            boldFont = new XFont(family, 11, XFontStyle.Bold, unicode);
             NewPage();
         }
 

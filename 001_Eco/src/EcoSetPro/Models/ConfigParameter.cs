@@ -155,23 +155,18 @@ namespace Eco.Models.Parameters
     public class StringValue : ValueTemplate
     {
         private string _value;
+        private int _raw;
 
         [JsonIgnore]
         public string Value { get => _value; set { } }
 
         public decimal? Mul { get; set; }
         public string Format { get; set; }
-        public override int Get()
-        {
-            int value;
-            if (int.TryParse(_value, out value))
-                return value;
-            else
-                return 0;
-        }
+        public override int Get() => _raw;
         public Dictionary<int, string> KeyValues { get; set; }
         public override void Set(int val)
         {
+            _raw = val;
             if (KeyValues != null)
             {
                 KeyValues.TryGetValue(val, out _value);

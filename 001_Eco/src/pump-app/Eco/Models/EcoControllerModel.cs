@@ -68,8 +68,8 @@ namespace Eco.Models
 
         public void ReloadAdjustParameters()
         {
-            if (!_adjustList.Any())
-                Parameter.DeserializeParameters(File.ReadAllText("params.json")).Where(a => a.Tab != null && !a.IsHidden).OrderBy(a => a.Order).ToList().ForEach(a => _adjustList.Add(a));
+            _adjustList.Clear();
+            Parameter.DeserializeParameters(File.ReadAllText("params.json")).Where(a => a.Tab != null && !a.IsHidden).OrderBy(a => a.Order).ToList().ForEach(a => _adjustList.Add(a));
 
             AdjustParamList.Clear();
             _adjustList.ForEach(a => AdjustParamList.Add(a));
