@@ -45,3 +45,17 @@ namespace EcoConfig.Tests
         }
     }
 }
+
+namespace EcoConfig.Tests
+{
+    static class Wait
+    {
+        /// <summary>Waits for the stand-in to have handled what gets no answer.</summary>
+        public static async System.Threading.Tasks.Task Until(System.Func<bool> done)
+        {
+            for (int i = 0; i < 100 && !done(); i++)
+                await System.Threading.Tasks.Task.Delay(20);
+            Assert.True(done());
+        }
+    }
+}
