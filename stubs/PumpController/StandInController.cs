@@ -704,7 +704,7 @@ namespace EcoConfig.Stubs
                     }
                     break;
                 case ConfigCommands.HCP_CMD_GET_PARAMETERS:
-                    EcoAnswer(new[] { (byte)ConfigResponses.HCP_RSP_PARAMETERS }, ParametersSerializer.Serialize(HcpParameters.Values.ToList()));
+                    EcoAnswer(new[] { (byte)ConfigResponses.HCP_RSP_PARAMETERS }, ParametersSerializer.Serialize(HcpParameters.Values.OrderBy(p => p.Number).ToList()));
                     break;
                 case ConfigCommands.HCP_CMD_WRITE_PARAMETERS:
                     if (Encoding.ASCII.GetString(data, 0, 6) != Password)
