@@ -207,9 +207,9 @@ namespace EcoConfig.Stubs
 
         private static byte[] Ascii(string s) => Encoding.ASCII.GetBytes(s);
 
-        private void Answer(params byte[][] parts)
+        /// <summary>A Lorreren frame as it goes on the line: 7F, type, each byte with its complement, 03 03, check.</summary>
+        public static byte[] Frame(params byte[] data)
         {
-            var data = parts.SelectMany(a => a).ToArray();
             var frame = new List<byte> { 0x7F, 0x02 };
             byte ck = 0;
             foreach (var b in data)
@@ -219,8 +219,10 @@ namespace EcoConfig.Stubs
                 ck ^= b;
             }
             frame.AddRange(new byte[] { 0x03, 0x03, (byte)((ck ^ 0x03) | 0x40) });
-            line.Write(frame.ToArray());
+            return frame.ToArray();
         }
+
+        private void Answer(params byte[][] parts) => line.Write(Frame(parts.SelectMany(a => a).ToArray()));
 
         private void Ack() => line.Write(new byte[] { 0x7F, 0x06 });
         private void Nak() => line.Write(new byte[] { 0x7F, 0x15 });

@@ -10,20 +10,7 @@ namespace EcoConfig.Tests
 {
     public class AnalizerJobTests
     {
-        // A Lorreren frame as it goes on the line: 7F, type, each byte with its complement, 03 03, check
-        private static byte[] Frame(params byte[] data)
-        {
-            var frame = new List<byte> { 0x7F, 0x02 };
-            byte ck = 0;
-            foreach (var b in data)
-            {
-                frame.Add(b);
-                frame.Add((byte)~b);
-                ck ^= b;
-            }
-            frame.AddRange(new byte[] { 0x03, 0x03, (byte)((ck ^ 0x03) | 0x40) });
-            return frame.ToArray();
-        }
+        private static byte[] Frame(params byte[] data) => StandInController.Frame(data);
 
         private static string Hex(byte[] frame) => string.Join(" ", frame.Select(b => b.ToString("X2")));
 

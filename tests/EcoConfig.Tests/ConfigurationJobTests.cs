@@ -53,6 +53,16 @@ namespace EcoConfig.Tests
             return file;
         }
 
+        // GetConfiguration: the configuration, both parameter lists, then the save job
+        private static async Task<string> ReadAndSave(EcoControllerModel model, EcoConfig.Stubs.StandInController c)
+        {
+            var read = await model.ReadConfigration(c.PortName, Controller.Baud, 1);
+            await model.ReadParameters(model.ParamList, c.PortName, Controller.Baud, 1);
+            model.ReloadAdjustParameters();
+            await model.ReadParameters(model.AdjustParamList, c.PortName, Controller.Baud, 1);
+            return Save(model, read.Configuration);
+        }
+
         [Fact]
         public async Task ReadConfigurationGivesTheControllersSetup()
         {
@@ -128,12 +138,7 @@ namespace EcoConfig.Tests
             c.Parameters[150] = 1100;
             c.Parameters[162] = 10125;
             c.ChannelParameters[(2, 35)] = 5;
-            var model = new EcoControllerModel();
-            var read = await model.ReadConfigration(c.PortName, Controller.Baud, 1);
-            await model.ReadParameters(model.ParamList, c.PortName, Controller.Baud, 1);
-            model.ReloadAdjustParameters();
-            await model.ReadParameters(model.AdjustParamList, c.PortName, Controller.Baud, 1);
-            string json = Save(model, read.Configuration);
+            string json = await ReadAndSave(new EcoControllerModel(), c);
 
             var opened = new EcoControllerModel();
             var file = Open(opened, json);
@@ -156,12 +161,7 @@ namespace EcoConfig.Tests
             {
                 source.Parameters[150] = 1100;
                 source.Parameters[186] = 10125;
-                var model = new EcoControllerModel();
-                var read = await model.ReadConfigration(source.PortName, Controller.Baud, 1);
-                await model.ReadParameters(model.ParamList, source.PortName, Controller.Baud, 1);
-                model.ReloadAdjustParameters();
-                await model.ReadParameters(model.AdjustParamList, source.PortName, Controller.Baud, 1);
-                json = Save(model, read.Configuration);
+                json = await ReadAndSave(new EcoControllerModel(), source);
             }
             using var c = Controller.TwoHoses();
             c.AddressB[0] = 0;
