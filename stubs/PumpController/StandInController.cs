@@ -154,6 +154,8 @@ namespace EcoConfig.Stubs
             stop = true;
             thread.Join();
             line.Dispose();
+            if (Errors.Count > 0)
+                throw new AggregateException("The stand-in could not handle a request", Errors);
         }
 
         #region line
