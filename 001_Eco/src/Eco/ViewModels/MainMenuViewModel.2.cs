@@ -65,7 +65,7 @@ namespace Eco.ViewModels
                 new ErrorDescriptionVM(){Gp510err="E-45", Eco2err="", Description="Неисправность блока питания ДИ"},
             };
         }
-        public ObservableCollection<EventBaseVM> EventList { get; set; }
+        public ObservableCollection<EventBaseVM> EventList { get; set; } = new ObservableCollection<EventBaseVM>();
         public DelegateCommand ReadEvents { get; set; }
         public DelegateCommand SaveToXlsx { get; set; }
         private void InitEvents()

@@ -174,7 +174,7 @@ namespace Eco.ViewModels
             catch { }
             this.SelectedDeviceAddress = this._settings?.Address ?? 1;
             if (this._settings != null) this.SelectedPort = this.ComList.Contains(this._settings.Com) ? this._settings.Com : this.ComList.FirstOrDefault();
-            if (this._settings != null) this.SelectedBaud = this.BaudList.Contains(this._settings.Baud) ? this.BaudList.FirstOrDefault(a => a == this._settings.Baud) : this.BaudList.FirstOrDefault();
+            this.SelectedBaud = this.BaudList.Contains(this._settings?.Baud) ? this.BaudList.FirstOrDefault(a => a == this._settings.Baud) : this.BaudList.FirstOrDefault();
             this.Password = "";
             this.AdjustPumpChannels = new ObservableCollection<PumpChannel>();
             PumpChannel.Configure().ForEach(a => this.AdjustPumpChannels.Add(a));
