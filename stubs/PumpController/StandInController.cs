@@ -86,6 +86,7 @@ namespace EcoConfig.Stubs
         public Dictionary<int, StandInChannel> Channels = new Dictionary<int, StandInChannel>();
         public string ChipId = "3300280A5135323138353733";
         public bool RefuseOtp;
+        public List<byte> Refuses = new List<byte>(); // requests, by their command byte, answered with a one-byte NAK
         public DateTime Clock = new DateTime(2026, 3, 15, 10, 20, 0);
         public List<StandInEvent> Events = new List<StandInEvent>();
         public Dictionary<int, StandInUnit> Units = new Dictionary<int, StandInUnit>();
@@ -96,6 +97,8 @@ namespace EcoConfig.Stubs
         public bool InLoader;
         public SortedDictionary<int, byte[]> LoaderBlocks = new SortedDictionary<int, byte[]>();
         public byte[] StartedFirmware;
+        public int RefusedBlock = -1;   // the loader answers the write of this block with status 0
+        public bool StartsSilently;     // the loader starts the firmware without answering
 
         public bool InHcp;
         public Dictionary<int, ParameterInfo> HcpParameters = new Dictionary<int, ParameterInfo>();
@@ -322,6 +325,11 @@ namespace EcoConfig.Stubs
         private void Request(int address, byte[] body)
         {
             var ch = Channel(address);
+            if (Refuses.Contains(body[0]))
+            {
+                Nak();
+                return;
+            }
             switch (body[0])
             {
                 case 0x31:
@@ -672,6 +680,11 @@ namespace EcoConfig.Stubs
                     EcoAnswer(new byte[] { 0x03, HardwareVersion, McType, (byte)(McId & 0xFF), (byte)(McId >> 8) });
                     break;
                 case 0x01:
+                    if ((payload[1] | (payload[2] << 8)) == RefusedBlock)
+                    {
+                        EcoAnswer(new byte[] { 0x00 });
+                        break;
+                    }
                     LoaderBlocks[payload[1] | (payload[2] << 8)] = payload.Skip(3).ToArray();
                     EcoAnswer(new byte[] { 0x01 });
                     break;
@@ -682,7 +695,8 @@ namespace EcoConfig.Stubs
                 case 0x03:
                     StartedFirmware = LoaderBlocks.Values.SelectMany(a => a).ToArray();
                     InLoader = false;
-                    EcoAnswer(new byte[] { 0x01 });
+                    if (!StartsSilently)
+                        EcoAnswer(new byte[] { 0x01 });
                     break;
             }
         }

@@ -120,6 +120,29 @@ namespace EcoConfig.Tests
         }
 
         [Fact]
+        public void SingleSideBackToDoubleSideTurnsOffTheUnitsItDoesNotUse()
+        {
+            var vm = new Eco.ViewModels.EuConfigurationVM();
+            for (int i = 0; i < vm.Settings.Length; i++)
+                vm.Settings[i] = new Eco.ViewModels.EuConfigurationItemVM { Mode = vm.ChannelMode.First() };
+            for (int i = 0; i < 6; i++)
+                vm.SingleSideSettings[i] = new Eco.ViewModels.EuConfigurationItemSingleSideVM();
+            var conf = new DeviceConfiguration();
+            for (int i = 0; i < 3; i++)
+                (conf.EuModes[i], conf.AddressA[i], conf.AddressB[i]) = (EuMode.Separated, i + 1, i + 4);
+            vm.ApplyConfiguration(conf);
+
+            vm.SingleSide = true;
+            vm.SingleSideSelectedChannels = 2;
+            vm.SingleSide = false;
+            var back = vm.GetConfiguration();
+
+            Assert.Equal(new[] { EuMode.Separated, EuMode.Off, EuMode.Off }, back.EuModes.Take(3));
+            Assert.Equal(new[] { 1, 0, 0 }, back.AddressA.Take(3));
+            Assert.Equal(new[] { 4, 0, 0 }, back.AddressB.Take(3));
+        }
+
+        [Fact]
         public void WriteConfigurationWithDuplicateAddressesIsRefused()
         {
             var model = new EcoControllerModel();

@@ -113,5 +113,20 @@ namespace EcoConfig.Tests
             Assert.Equal(LorrerenStatus.SANCTION, (await pump.Status(1)).Status);
             Assert.Equal(1500, c.Channel(1).TargetVolume);
         }
+
+        [Fact]
+        public async Task RefusedRequestsAreNotTakenForAnswers()
+        {
+            using var c = Controller.TwoHoses();
+            c.Channel(1).Status = LorrerenStatus.ALTERNATIVE;
+            c.Channel(1).Dose = 1500;
+            c.Refuses.AddRange(new byte[] { 0x35, 0x36, (byte)'X' });
+            using var pump = new PumpIssueModel(c.PortName, Controller.Baud);
+
+            Assert.False((await pump.Status(1)).Ok);
+            Assert.Equal((false, 0, "Ошибка санкционирования налива. Не удалось прочитать дозу с БМУ"), await pump.Sanction(1));
+            Assert.Equal(LorrerenStatus.ALTERNATIVE, c.Channel(1).Status);
+            Assert.Equal((false, "Команда не принята. Ответ ТРК: 0x15", 0L), await pump.Total(1));
+        }
     }
 }

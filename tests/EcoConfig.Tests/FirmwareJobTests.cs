@@ -26,7 +26,7 @@ namespace EcoConfig.Tests
                     states.Add(state);
                 if (state == DOWNLOADER_STATE.SUCCESS || state == DOWNLOADER_STATE.ERROR)
                     break;
-                await Task.Delay(5);
+                System.Threading.Thread.Sleep(5);
             }
             return states;
         }
@@ -77,6 +77,33 @@ namespace EcoConfig.Tests
             Assert.Equal("Неверный пароль для этого контроллера", downloader.GetError());
             Assert.Null(c.StartedFirmware);
             Assert.False(c.InLoader);
+        }
+
+        [Fact]
+        public async Task ControllerFirmwareWithARefusedBlockEndsInError()
+        {
+            using var c = Controller.TwoHoses();
+            c.RefusedBlock = 1;
+
+            var downloader = new Downloader(c.PortName, 1, Image(3, 6), Controller.Baud, PROT_TYPE.PROT_LORREREN, System.Text.Encoding.UTF8.GetBytes("123456"));
+            var states = await Follow(downloader);
+
+            Assert.Equal(new[] { DOWNLOADER_STATE.WRITE, DOWNLOADER_STATE.ERROR }, states.Skip(1));
+            Assert.Equal("Ошибка записи блока", downloader.GetError());
+            Assert.Null(c.StartedFirmware);
+        }
+
+        [Fact]
+        public async Task ControllerFirmwareStartedWithoutAnAnswerEndsInError()
+        {
+            using var c = Controller.TwoHoses();
+            c.StartsSilently = true;
+
+            var downloader = new Downloader(c.PortName, 1, Image(2, 7), Controller.Baud, PROT_TYPE.PROT_LORREREN, System.Text.Encoding.UTF8.GetBytes("123456"));
+            var states = await Follow(downloader);
+
+            Assert.Equal(DOWNLOADER_STATE.ERROR, states.Last());
+            Assert.NotNull(downloader.GetError());
         }
 
         [Fact]
@@ -135,6 +162,19 @@ namespace EcoConfig.Tests
             Assert.Equal(1, c.Units[2].Counter);
             Assert.Null(c.Units[0].Firmware);
             Assert.Equal(new[] { 0, 1, 2 }, progress);
+        }
+
+        [Fact]
+        public async Task ExtensionUnitFirmwareEndsWithItsPartialBlock()
+        {
+            using var c = WithUnits();
+            var image = Enumerable.Range(0, 80).Select(i => (byte)(i + 1)).ToArray();
+            using var updater = new EuUpdateFirmwareModel(c.PortName, Controller.Baud);
+
+            var result = await updater.UpdateFirmware(1, 0, image, "123456");
+
+            Assert.Equal((true, (string)null), result);
+            Assert.Equal(image, c.Units[0].Firmware);
         }
 
         [Fact]

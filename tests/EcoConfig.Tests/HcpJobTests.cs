@@ -96,14 +96,20 @@ namespace EcoConfig.Tests
         }
 
         [Fact]
-        public async Task ClockIsReadOverTheConfigurationProtocol()
+        public async Task ClockIsReadAndCorrectedOverTheConfigurationProtocol()
         {
             using var c = Eco5();
             c.Clock = new DateTime(2026, 5, 6, 7, 8, 9);
+            var model = new EcoControllerModel(true);
 
-            var result = await new EcoControllerModel(true).GetDateTime(c.PortName, Controller.Baud, 1);
+            var result = await model.GetDateTime(c.PortName, Controller.Baud, 1);
+            var wrong = await model.CorrectDateTime(c.PortName, Controller.Baud, 1, "654321");
+            var correct = await model.CorrectDateTime(c.PortName, Controller.Baud, 1, "123456");
 
             Assert.Equal((true, (string)null, new DateTime(2026, 5, 6, 7, 8, 9)), result);
+            Assert.False(wrong.result);
+            Assert.True(correct.result, correct.description);
+            Assert.True(Math.Abs((DateTime.Now - c.Clock).TotalMinutes) < 2);
         }
     }
 }

@@ -36,6 +36,21 @@ namespace EcoConfig.Tests
         }
 
         [Fact]
+        public async Task ReadParametersKeepsAValueOutsideTheOptionsWithoutText()
+        {
+            using var c = Controller.TwoHoses();
+            c.Parameters[123] = 7;
+            var model = new EcoControllerModel();
+
+            var result = await model.ReadParameters(model.ParamList, c.PortName, Controller.Baud, 1);
+            var mode = model.ParamList.Single(p => p.DeviceParameterNumber == 123).Value;
+
+            Assert.True(result.res, result.answer);
+            Assert.Null(mode.GetString());
+            Assert.Null(mode.WarningPresent());
+        }
+
+        [Fact]
         public async Task ReadParametersFromAnAddressNobodyHasGivesTheError()
         {
             using var c = Controller.TwoHoses();

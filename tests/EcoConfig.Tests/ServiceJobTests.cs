@@ -127,6 +127,17 @@ namespace EcoConfig.Tests
         }
 
         [Fact]
+        public async Task ClockCorrectionWithAWrongPasswordIsRefused()
+        {
+            using var c = Controller.TwoHoses();
+
+            var result = await new EcoControllerModel().CorrectDateTime(c.PortName, Controller.Baud, 1, "654321");
+
+            Assert.Equal((false, "Ошибка коррекции времени, проверьте правильность ввода пароля"), result);
+            Assert.Equal(new DateTime(2026, 3, 15, 10, 20, 0), c.Clock);
+        }
+
+        [Fact]
         public async Task ClockCorrectionNeedsASixDigitPassword()
         {
             using var c = Controller.TwoHoses();

@@ -71,9 +71,9 @@ namespace Eco.Models
                 await Task.Delay(3000);
 
                 int size = 32;
-                for (int i = 0; i < firmware.Length / size; i++)
+                for (int i = 0; i < (firmware.Length + size - 1) / size; i++)
                 {
-                    var set_address = async.EuSetStartAddress(addr, index, i * size, size);
+                    var set_address = async.EuSetStartAddress(addr, index, i * size, Math.Min(size, firmware.Length - i * size));
                     if (!set_address.Ok)
                         return (false, set_address.Error);
 
@@ -82,7 +82,7 @@ namespace Eco.Models
                     if (!write.Ok)
                         return (false, write.Error);
 
-                    process?.Invoke(i, firmware.Length / size);
+                    process?.Invoke(i, (firmware.Length + size - 1) / size);
                 }
 
                 var apply = async.EuApplyFirmware(addr, index);

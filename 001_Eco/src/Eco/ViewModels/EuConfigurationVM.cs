@@ -527,6 +527,8 @@ namespace Eco.ViewModels
                     Settings[0].AddressSideB = SingleSideSettings[1].Address.GetValueOrDefault();
 
                     int ss = (SingleSideSelectedChannels + 1) / 2;
+                    for (int i = ss; i < Settings.Length; i++)
+                        Settings[i].Mode = ChannelMode[0];
 
                     if (ss > 1)
                     {

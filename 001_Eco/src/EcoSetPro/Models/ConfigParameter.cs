@@ -255,11 +255,11 @@ namespace Eco.Models.Parameters
         }
 
         public override int Get() => _value?.Value ?? 0;
-        public override string WarningPresent() => Value.Warning;
+        public override string WarningPresent() => Value?.Warning;
         public override void SetNew(int val) => Value = Options.Where(a => a.Value == val).First();
 
 
-        public override string GetString() => _value.Descr;
+        public override string GetString() => _value?.Descr;
     }
 
 }

@@ -331,7 +331,7 @@ namespace Eco.Models.Downloader
                 {
                     lock (Locker)
                     {
-                        Error = st;
+                        Error = st ?? "Ошибка записи блока";
                         State = DOWNLOADER_STATE.ERROR;
                         DownloaderPort.Close();
                         DownloaderPort.Dispose();
@@ -409,6 +409,14 @@ namespace Eco.Models.Downloader
                 lock (Locker)
                 {
                     State = DOWNLOADER_STATE.SUCCESS;
+                }
+            }
+            else
+            {
+                lock (Locker)
+                {
+                    Error = st;
+                    State = DOWNLOADER_STATE.ERROR;
                 }
             }
 
@@ -572,7 +580,7 @@ namespace Eco.Models.Downloader
                 {
                     lock (Locker)
                     {
-                        Error = st;
+                        Error = st ?? "Ошибка чтения блока";
                         State = DOWNLOADER_STATE.ERROR;
                         DownloaderPort.Close();
                         DownloaderPort.Dispose();
@@ -610,6 +618,14 @@ namespace Eco.Models.Downloader
                 lock (Locker)
                 {
                     State = DOWNLOADER_STATE.SUCCESS;
+                }
+            }
+            else
+            {
+                lock (Locker)
+                {
+                    Error = st;
+                    State = DOWNLOADER_STATE.ERROR;
                 }
             }
 

@@ -282,6 +282,8 @@ namespace Eco.Models.Pump
             (bool success, string msg, int len) = SendReceive(slen, hasMirror);
             if (success)
             {
+                if (len == 1)
+                    return (false, $"Команда не принята. Ответ ТРК: 0x{rbuf[0]:X2}", null);
                 var dt = new LorrerenTransactionInfo()
                 {
                     Volume = (int)LorrerenHelper.LorrerenParse(rbuf, 0, dose_size),
@@ -307,6 +309,8 @@ namespace Eco.Models.Pump
             (bool success, string msg, int len) = SendReceive(slen, hasMirror);
             if (success)
             {
+                if (len == 1)
+                    return (false, $"Команда не принята. Ответ ТРК: 0x{rbuf[0]:X2}", 0);
                 len--;
                 len /= 2;
 
@@ -634,6 +638,8 @@ namespace Eco.Models.Pump
             var (success, msg, len) = SendReceive(slen, hasMirror);
             if (success)
             {
+                if (len == 1)
+                    return (false, $"Команда не принята. Ответ ТРК: 0x{rbuf[0]:X2}", default);
                 var dose = (int)LorrerenHelper.LorrerenParse(rbuf, 0, 6);
                 return (true, null, dose);
             }

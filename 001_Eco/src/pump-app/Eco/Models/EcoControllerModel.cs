@@ -501,7 +501,7 @@ namespace Eco.Models
                 {
                     using (ConfigAsync controller = new ConfigAsync(port))
                     {
-                        var dt = await controller.SetDateTime(DateTime.Now, new byte[] { 1, 2, 3, 4, 5, 6 });
+                        var dt = await controller.SetDateTime(DateTime.Now, Encoding.UTF8.GetBytes(password));
                         if (dt.Item1)
                             return (true, null);
                         else
@@ -518,8 +518,8 @@ namespace Eco.Models
                     int time = dt.Hour * 100 + dt.Minute;
 
                     PumpService controller = new PumpService(port, baud);
-                    await controller.WriteParameter(address, 98, date, password);
-                    await controller.WriteParameter(address, 99, time, password);
+                    if (!await controller.WriteParameter(address, 98, date, password) || !await controller.WriteParameter(address, 99, time, password))
+                        return (false, "Ошибка коррекции времени, проверьте правильность ввода пароля");
                     return (true, null);
                 }
                 else
