@@ -122,9 +122,16 @@ namespace Eco.ViewModels
                     DialogService d = new DialogService();
                     if (d.SaveFileDialog("Excel files (*.xlsx)|*.xlsx"))
                     {
-                        if (File.Exists(d.FilePath))
-                            File.Delete(d.FilePath);
-                        CreateEventReport(d.FilePath);
+                        try
+                        {
+                            if (File.Exists(d.FilePath))
+                                File.Delete(d.FilePath);
+                            CreateEventReport(d.FilePath);
+                        }
+                        catch (Exception e)
+                        {
+                            Eco.Resources.Controls.Messagebox.Show("Журнал событий", e.Message, MessageBoxButton.OK, Eco.Resources.Controls.Messagebox.MessageType.Error);
+                        }
                     }
                 }
                 

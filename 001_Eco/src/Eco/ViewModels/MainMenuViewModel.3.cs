@@ -530,9 +530,10 @@ namespace Eco.ViewModels
    
                         DownloadingProgressVisibility = Visibility.Visible;
                     }
-                    catch
+                    catch (Exception e)
                     {
-                        Messagebox.Show("Обновление ПО", "Ошибка открытия файла", MessageBoxButton.OK, Messagebox.MessageType.Error);
+                        Messagebox.Show("Обновление ПО", e.Message, MessageBoxButton.OK, Messagebox.MessageType.Error);
+                        AllButtonEnable = true;
                     }
                 }
                 else

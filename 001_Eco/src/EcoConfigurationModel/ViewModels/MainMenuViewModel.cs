@@ -419,11 +419,11 @@ namespace Eco.ViewModels
 
                     if (!IsPoolChecked)
                     {
-                        SwitchPumpTest.Execute(true);
                         IsPoolChecked = true;
+                        SwitchPumpTest.Execute(true);
                     }
 
-                    if (SelectedPump == null) return;
+                    if (SelectedPump == null || !IsPoolChecked) return;
 
                     var ret = await _pumpTest?.Setup(SelectedPump.Address, ((int)(TargetPrice * 100)), ((int)(TargetValue * 100)), IsMoneyTarget);
                     if (ret.Item1)
@@ -649,8 +649,8 @@ namespace Eco.ViewModels
             {
                 if (!IsPoolChecked)
                 {
-                    SwitchPumpTest.Execute(true);
                     IsPoolChecked = true;
+                    SwitchPumpTest.Execute(true);
                 }
                 else
                 {

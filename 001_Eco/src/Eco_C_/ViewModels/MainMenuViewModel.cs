@@ -45,6 +45,8 @@ namespace Eco.ViewModels
                 {
                     _pipeType = value;
                     RaisePropertyChanged("PipeType");
+                    RaisePropertyChanged("AdjustEnable");
+                    RaisePropertyChanged("RatioText");
                 }
             }
             public int? ErrorMask = null;

@@ -203,7 +203,18 @@ namespace Eco.ViewModels
                     if (Path.GetExtension(dlg.FilePath).ToLower() == ".pdf")
                         ToPdf(dlg.FilePath, Controller.ParamList, Controller.AdjustParamList);
                     else
-                            File.WriteAllText(dlg.FilePath, JsonConvert.SerializeObject(EcoConfiguration));
+                    {
+                        var conf = EuConfig.GetConfiguration();
+                        conf.DeviceID = EcoConfigurationReaden.DeviceID;
+                        EcoConfiguration = new PumpConfigModel { DeviceConfiguration = conf, Parameters = new List<ParamValue>(), AdjustParameters = new List<ParamValue>() };
+                        foreach (var p in Controller.ParamList)
+                            EcoConfiguration.Parameters.Add(new ParamValue
+                            { Value = p.Value.Get(), Number = p.DeviceParameterNumber, Address = p.Address, ChannelIndex = p.Address == null ? (int?)null : conf.GetAddressIndex(p.Address.Value) });
+                        foreach (var p in Controller.AdjustParamList)
+                            EcoConfiguration.AdjustParameters.Add(new ParamValue
+                            { Value = p.Value.Get(), Number = p.DeviceParameterNumber, Address = p.Address, ChannelIndex = p.Address == null ? (int?)null : conf.GetAddressIndex(p.Address.Value) });
+                        File.WriteAllText(dlg.FilePath, JsonConvert.SerializeObject(EcoConfiguration));
+                    }
                 }
             });
 

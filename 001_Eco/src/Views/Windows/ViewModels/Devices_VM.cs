@@ -192,7 +192,7 @@ class Eco5EuDeviceVM : Eco5DeviceBaseVM
 	{
 		return new DeviceInfo()
 		{
-			DevType = DeviceType.CentralUnit,
+			DevType = DeviceType.PowerUnit,
 			PuMode = SingleSide ? 1 : 0,
 			ChannelIndex = _euIndex,
 			SideIndex = _euIndex == null ? null : 0,
