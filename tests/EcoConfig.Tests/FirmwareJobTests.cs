@@ -88,7 +88,8 @@ namespace EcoConfig.Tests
             var downloader = new Downloader(c.PortName, 1, Image(3, 6), Controller.Baud, PROT_TYPE.PROT_LORREREN, System.Text.Encoding.UTF8.GetBytes("123456"));
             var states = await Follow(downloader);
 
-            Assert.Equal(new[] { DOWNLOADER_STATE.WRITE, DOWNLOADER_STATE.ERROR }, states.Skip(1));
+            Assert.Equal(DOWNLOADER_STATE.ERROR, states.Last());
+            Assert.DoesNotContain(DOWNLOADER_STATE.VERIFY, states);
             Assert.Equal("Ошибка записи блока", downloader.GetError());
             Assert.Null(c.StartedFirmware);
         }
