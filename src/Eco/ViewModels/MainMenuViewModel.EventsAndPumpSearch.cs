@@ -266,7 +266,7 @@ namespace Eco.ViewModels
             SearchActive = false;
             FindPumpsStop = new DelegateCommand(() =>
             {
-                CancellationToken?.Cancel();
+                CancellationSource?.Cancel();
             });
             FindPumps = new DelegateCommand(async () =>
             {
@@ -280,10 +280,10 @@ namespace Eco.ViewModels
                 RaisePropertyChanged("PumpList");
                 SearchActive = true;
                 _pumpTest = new PumpIssueModel(SelectedPort, int.Parse(SelectedBaud));
-                CancellationToken = new CancellationTokenSource();
+                CancellationSource = new CancellationTokenSource();
                 await Task.Run(async () =>
                 {
-                    var tkn = CancellationToken.Token;
+                    var tkn = CancellationSource.Token;
                     for (int i = 1; i < 127; i++)
                     {
                         if(tkn.IsCancellationRequested)

@@ -92,7 +92,7 @@ namespace Eco.ViewModels
         public PumpButtonVM PumpAdjustButton { get; set; }
 
         public CommandStatus CommandStatus { get; set; }
-        public CancellationTokenSource CancellationToken { get; set; }
+        public CancellationTokenSource CancellationSource { get; set; }
 
 
         #endregion
@@ -426,7 +426,7 @@ namespace Eco.ViewModels
                     if (SelectedPump == null || !IsPoolChecked) return;
 
                     var ret = await _pumpTest?.Setup(SelectedPump.Address, ((int)(TargetPrice * 100)), ((int)(TargetValue * 100)), IsMoneyTarget);
-                    if (ret.Item1)
+                    if (ret.Ok)
                     {
                         Pumps.Where(a => a.Address == SelectedPump.Address).ToList().ForEach(a => { a.ErrorMask = null; });
                         SelectedPump.TargetVolume = $"{TargetValue.ToString("0.00")}{(IsMoneyTarget ? "р" : "л")}";
@@ -439,7 +439,7 @@ namespace Eco.ViewModels
                     }
                     else
                     {
-                        CommandStatus.Text = ret.Item2;
+                        CommandStatus.Text = ret.Error;
                         CommandStatus.IsAlert = true;
                     }
                 })
@@ -454,14 +454,14 @@ namespace Eco.ViewModels
                     if (SelectedPump == null) return;
 
                     var ret = await _pumpTest?.Start(SelectedPump.Address);
-                    if (ret.Item1)
+                    if (ret.Ok)
                     {
                         CommandStatus.Text = "Команда выполнена успешно";
                         CommandStatus.IsAlert = false;
                     }
                     else
                     {
-                        CommandStatus.Text = ret.Item2;
+                        CommandStatus.Text = ret.Error;
                         CommandStatus.IsAlert = true;
                     }
                 })
@@ -476,14 +476,14 @@ namespace Eco.ViewModels
                     if (SelectedPump == null) return;
 
                     var ret = await _pumpTest?.Stop(SelectedPump.Address);
-                    if (ret.Item1)
+                    if (ret.Ok)
                     {
                         CommandStatus.Text = "Команда выполнена успешно";
                         CommandStatus.IsAlert = false;
                     }
                     else
                     {
-                        CommandStatus.Text = ret.Item2;
+                        CommandStatus.Text = ret.Error;
                         CommandStatus.IsAlert = true;
                     }
                 })
@@ -497,14 +497,14 @@ namespace Eco.ViewModels
                     if (SelectedPump == null) return;
 
                     var ret = await _pumpTest?.Continue(SelectedPump.Address);
-                    if (ret.Item1)
+                    if (ret.Ok)
                     {
                         CommandStatus.Text = "Команда выполнена успешно";
                         CommandStatus.IsAlert = false;
                     }
                     else
                     {
-                        CommandStatus.Text = ret.Item2;
+                        CommandStatus.Text = ret.Error;
                         CommandStatus.IsAlert = true;
                     }
                 })
@@ -518,7 +518,7 @@ namespace Eco.ViewModels
                     if (SelectedPump == null) return;
 
                     var ret = await _pumpTest?.Reset(SelectedPump.Address);
-                    if (ret.Item1)
+                    if (ret.Ok)
                     {
                         SelectedPump.TotalReceived = false;
                         CommandStatus.Text = "Команда выполнена успешно";
@@ -526,7 +526,7 @@ namespace Eco.ViewModels
                     }
                     else
                     {
-                        CommandStatus.Text = ret.Item2;
+                        CommandStatus.Text = ret.Error;
                         CommandStatus.IsAlert = true;
                     }
                 })
@@ -696,12 +696,12 @@ namespace Eco.ViewModels
                         return;
                     }
 
-                    CancellationToken = new CancellationTokenSource();
-                    await Task.Run(im);
+                    CancellationSource = new CancellationTokenSource();
+                    await Task.Run(PollPumps);
                 }
                 else
                 {
-                    CancellationToken.Cancel();
+                    CancellationSource.Cancel();
                     _pumpTest?.Dispose();
                 }
             });

@@ -265,9 +265,9 @@ namespace Eco.ViewModels
             }
         }
 
-        private async System.Threading.Tasks.Task im()
+        private async System.Threading.Tasks.Task PollPumps()
         {
-            var tkn = CancellationToken.Token;
+            var tkn = CancellationSource.Token;
             while (true)
             {
                 if (tkn.IsCancellationRequested || SelectedPort == null)
@@ -297,13 +297,13 @@ namespace Eco.ViewModels
                     {
                         if (status.Ok)
                         {
-                            if((status.Status == Models.Pump.LorrerenStatus.ISSUE_COMPLITE_OVF || status.Status ==  Models.Pump.LorrerenStatus.ISSUE_COMPLITE_NORM) && pump.Any(aaa => aaa.ErrorMask == null))
+                            if((status.Status == Models.Pump.LorrerenStatus.ISSUE_COMPLITE_OVF || status.Status ==  Models.Pump.LorrerenStatus.ISSUE_COMPLITE_NORM) && pump.Any(a => a.ErrorMask == null))
                             {
                                 var stop_cause = await _pumpTest.ReadParamRequest(pump.Key, 215);
                                 if (stop_cause != null)                                
-                                    Pumps.Where(ba => ba.Address == pump.Key).ToList().ForEach(aaa => aaa.ErrorMask = stop_cause.Value);
+                                    Pumps.Where(a => a.Address == pump.Key).ToList().ForEach(a => a.ErrorMask = stop_cause.Value);
                                 else
-                                    Pumps.Where(ba => ba.Address == pump.Key).ToList().ForEach(aaa => aaa.ErrorMask = 0);
+                                    Pumps.Where(a => a.Address == pump.Key).ToList().ForEach(a => a.ErrorMask = 0);
                             }
 
                             bool isBMU = false;
@@ -314,7 +314,7 @@ namespace Eco.ViewModels
                                 RxLed = false;
                             });
 
-                            Pumps.Where(ba => ba.Address == pump.Key).ToList().ForEach(p =>
+                            Pumps.Where(a => a.Address == pump.Key).ToList().ForEach(p =>
                             {
                                 p.Amount = (status.Amount / 100m).ToString("0.00");
                                 p.Volume = (status.Volume / 100m).ToString("0.00");
@@ -367,16 +367,16 @@ namespace Eco.ViewModels
                             {
                                 var dose = await _pumpTest.Sanction(pump.Key);
                                 if (dose.success)                                
-                                    Pumps.Where(ba => ba.Address == pump.Key).ToList().ForEach(p => p.TargetVolume = (dose.dose / 100m).ToString("0.00"));
+                                    Pumps.Where(a => a.Address == pump.Key).ToList().ForEach(p => p.TargetVolume = (dose.dose / 100m).ToString("0.00"));
                                 else
-                                    Pumps.Where(ba => ba.Address == pump.Key).ToList().ForEach(p => p.Description = "Ошибка санкцонирования налива с БМУ");
+                                    Pumps.Where(a => a.Address == pump.Key).ToList().ForEach(p => p.Description = "Ошибка санкцонирования налива с БМУ");
                             }
                         }
                         else
                         {
                             if (logWindowContext != null)
                                 logWindowContext.Log = $"Ошибка запроса статуса. {status.Error}";
-                            Pumps.Where(ba => ba.Address == pump.Key).ToList().ForEach(p =>
+                            Pumps.Where(a => a.Address == pump.Key).ToList().ForEach(p =>
                             {                               
                                 p.TotalReceived = false;
                                 p.Description = "Ошибка запроса статуса";                                
@@ -395,7 +395,7 @@ namespace Eco.ViewModels
 
                         if (Ok)
                         {                            
-                            Pumps.Where(ba => ba.Address == pump.Key).ToList().ForEach(p => {
+                            Pumps.Where(a => a.Address == pump.Key).ToList().ForEach(p => {
                                 p.TotalReceived = true;
                                 p.Total = (Total / 100m).ToString("0.00");
                             });
@@ -406,7 +406,7 @@ namespace Eco.ViewModels
                     {
                         var eu_type = await _pumpTest.ReadParamRequest(pump.First().Address, 123);
                         if(eu_type != null)
-                            Pumps.Where(ba => ba.Address == pump.Key).ToList().ForEach(p => p.PipeType = eu_type == 2 || eu_type == 3);
+                            Pumps.Where(a => a.Address == pump.Key).ToList().ForEach(p => p.PipeType = eu_type == 2 || eu_type == 3);
                     }
                     else
                     {
@@ -418,13 +418,13 @@ namespace Eco.ViewModels
                                 var ratioA = await _pumpTest.ReadParamRequest(pump.Key, 186);
                                 var ratioB = await _pumpTest.ReadParamRequest(pump.Key, 187);
                                 if(ratioA != null && ratioB != null)                               
-                                    Pumps.Where(ba => ba.Address == pump.Key).ToList().ForEach(p => { p.SetRatio(0, ratioA.Value); p.SetRatio(1, ratioB.Value); });
+                                    Pumps.Where(a => a.Address == pump.Key).ToList().ForEach(p => { p.SetRatio(0, ratioA.Value); p.SetRatio(1, ratioB.Value); });
                             }
                             else
                             {
                                 var ratio = await _pumpTest.ReadParamRequest(pump.Key, 162);
                                 if (ratio != null)
-                                    Pumps.Where(ba => ba.Address == pump.Key).ToList().ForEach(p => p.SetRatio(0, ratio.Value));
+                                    Pumps.Where(a => a.Address == pump.Key).ToList().ForEach(p => p.SetRatio(0, ratio.Value));
                             }
                         }
                     }
@@ -433,7 +433,7 @@ namespace Eco.ViewModels
             IsPoolChecked = false;
         }
 
-        internal static string jc(ViewModels.EuModeItemVM i)                             
+        internal static string EuModeDescription(ViewModels.EuModeItemVM i)                             
         {
             if (i.EuMode == Eco.Models.EuMode.Separated)
                 return "Раздельные каналы налива";

@@ -195,9 +195,9 @@ namespace Eco.ViewModels
                     this.ShowNozzleManagerPanel = false;
                     if (_pumpTest != null)
                     {
-                        if (!CancellationToken.IsCancellationRequested)
+                        if (!CancellationSource.IsCancellationRequested)
                         {
-                            CancellationToken.Cancel();
+                            CancellationSource.Cancel();
                             _pumpTest?.Dispose();
                             IsPoolChecked = false;
                         }
@@ -292,7 +292,7 @@ namespace Eco.ViewModels
         public event EventHandler<string> AnalizerAddText;
         public event EventHandler<string> ClearText;
 
-        void add(string s)
+        void AddAnalizerText(string s)
         {
             if (!IsStarted) return;
 
@@ -300,12 +300,12 @@ namespace Eco.ViewModels
             {
                 _analizerMessages.Append(s);
                 if (_analizerMessages.Length > 2048)
-                    write();
+                    WriteAnalizerLog();
             }
             AnalizerAddText?.Invoke(this, s);
         }
 
-        void write()
+        void WriteAnalizerLog()
         {
             if (_logFileName == null) { return; }
             lock (Locker)
@@ -327,14 +327,14 @@ namespace Eco.ViewModels
                 {
                     _logFileName = dialogService.FilePath;
                     IsStarted = true;
-                    analizer = new LorrerenAnalizer(SelectedPort, int.Parse(SelectedBaud), new LorrerenAnalizer.CaptureHandler((s) => add(s)));
+                    analizer = new LorrerenAnalizer(SelectedPort, int.Parse(SelectedBaud), new LorrerenAnalizer.CaptureHandler((s) => AddAnalizerText(s)));
                 }
             });
             this.AnalizerStop = new DelegateCommand(() =>
             {
                 IsStarted = false;
                 analizer?.Dispose();
-                write();
+                WriteAnalizerLog();
             });
             this.AnalizerClearLog = new DelegateCommand(() =>
             {
