@@ -179,10 +179,10 @@ namespace Eco.Models
                 {
                     using (ConfigAsync controller = new ConfigAsync(port))
                     {
-                        var resutl = await controller.GetParameters(1);
-                        if (!resutl.Item1)
-                            return (false, resutl.Item2, 0);
-                        List<int> addresses = resutl.Item3.Where(a => a.Number >= 20 && a.Number <= 31).Select(a => a.ValueInt).ToList();
+                        var result = await controller.GetParameters(1);
+                        if (!result.Ok)
+                            return (false, result.Error, 0);
+                        List<int> addresses = result.Parameters.Where(a => a.Number >= 20 && a.Number <= 31).Select(a => a.ValueInt).ToList();
                         List<ParameterValue> prms = new List<ParameterValue>();
                         foreach (Parameter pp in list)
                         {
@@ -197,8 +197,8 @@ namespace Eco.Models
                                             Number = pp.DeviceParameterNumber,
                                             Address = a,
                                             ChannelIndex = channel_index,
-                                            Value = resutl.Item3.FirstOrDefault(b => b.Number == pp.DeviceParameterNumber + channel_index)?.ValueInt,
-                                            ParameterType = resutl.Item3.FirstOrDefault(b => b.Number == (pp.DeviceParameterNumber + channel_index))?.ParameterType ?? DeviceParameterType.IntValue
+                                            Value = result.Parameters.FirstOrDefault(b => b.Number == pp.DeviceParameterNumber + channel_index)?.ValueInt,
+                                            ParameterType = result.Parameters.FirstOrDefault(b => b.Number == (pp.DeviceParameterNumber + channel_index))?.ParameterType ?? DeviceParameterType.IntValue
                                         });
                                     channel_index++;
                                 }
@@ -208,8 +208,8 @@ namespace Eco.Models
                                 prms.Add(new ParameterValue()
                                 {
                                     Number = pp.DeviceParameterNumber,
-                                    Value = resutl.Item3.FirstOrDefault(a => a.Number == pp.DeviceParameterNumber)?.ValueInt,
-                                    ParameterType = resutl.Item3.FirstOrDefault(a => a.Number == pp.DeviceParameterNumber)?.ParameterType ?? DeviceParameterType.IntValue
+                                    Value = result.Parameters.FirstOrDefault(a => a.Number == pp.DeviceParameterNumber)?.ValueInt,
+                                    ParameterType = result.Parameters.FirstOrDefault(a => a.Number == pp.DeviceParameterNumber)?.ParameterType ?? DeviceParameterType.IntValue
                                 });
                             }
                         }
@@ -248,8 +248,8 @@ namespace Eco.Models
                                     foreach (var a in adr)
                                     {
                                         var total = await controller.ReadTotal(a.Item1);
-                                        if (total.Item1)
-                                            result.Params.Add(new ParameterValue() { Address = a.Item1, ChannelIndex = a.Item2, Number = 119, ParameterType = DeviceParameterType.IntValue, Value = (int)total.Item2 });
+                                        if (total.Ok)
+                                            result.Params.Add(new ParameterValue() { Address = a.Item1, ChannelIndex = a.Item2, Number = 119, ParameterType = DeviceParameterType.IntValue, Value = (int)total.Total });
                                     }
                                 }
                             }
@@ -305,7 +305,7 @@ namespace Eco.Models
                                 continue;
                         to_write.Add(new ParameterInfo()
                         {
-                            Number = (int)(a.DeviceParameterNumber + (a.ChannelIndex.HasValue ? a.ChannelIndex.Value : 0)),
+                            Number = a.DeviceParameterNumber + (a.ChannelIndex.HasValue ? a.ChannelIndex.Value : 0),
                             ValueInt = a.Value.Get(),
                             ParameterType = a.ParameterType
                         });
@@ -313,8 +313,8 @@ namespace Eco.Models
                     using (ConfigAsync controller = new ConfigAsync(port))
                     {
                         var result = await controller.SetParameters(to_write, Encoding.UTF8.GetBytes(password));
-                        if (!result.Item1)
-                            return (false, "Ошибка установки параметра: " + result.Item2);
+                        if (!result.Ok)
+                            return (false, "Ошибка установки параметра: " + result.Error);
                         foreach (var a in plist)
                             a.Value.Set(a.Value.Get());
                         await controller.RestartController();
@@ -461,10 +461,10 @@ namespace Eco.Models
                     using (ConfigAsync controller = new ConfigAsync(port))
                     {
                         var dt = await controller.GetDateTime(1);
-                        if (dt.Item1)
-                            return (true, null, dt.Item3);
+                        if (dt.Ok)
+                            return (true, null, dt.Date);
                         else
-                            return (false, dt.Item2, DateTime.MinValue);
+                            return (false, dt.Error, DateTime.MinValue);
                     }
                 }
                 else if (type == ControllerType.OLD_ECO)
@@ -502,10 +502,10 @@ namespace Eco.Models
                     using (ConfigAsync controller = new ConfigAsync(port))
                     {
                         var dt = await controller.SetDateTime(DateTime.Now, Encoding.UTF8.GetBytes(password));
-                        if (dt.Item1)
+                        if (dt.Ok)
                             return (true, null);
                         else
-                            return (false, dt.Item2);
+                            return (false, dt.Error);
                     }
                 }
                 else if (type == ControllerType.OLD_ECO)
@@ -649,8 +649,8 @@ namespace Eco.Models
             int pin_param_id = 275;
 
             var chipId = await GetChipID(port, baud, address);
-            if (!chipId.Item1)
-                return (false, chipId.Item2, null, 0);
+            if (!chipId.res)
+                return (false, chipId.answer, null, 0);
 
             PumpService controller = new PumpService(port, baud);
             bool write_result = await controller.WriteParameter(address, pin_param_id, 1, "000000");
@@ -663,7 +663,7 @@ namespace Eco.Models
             if (read_result.Params.FirstOrDefault() == null || !read_result.Params.First().Value.HasValue)
                 return (false, "Ошибка получения пин-кода для восстановления пароля.Значение не получено", null, 0);
 
-            return (true, null, chipId.Item3, read_result.Params.First().Value.Value);
+            return (true, null, chipId.id, read_result.Params.First().Value.Value);
         }
 
         public async Task<(bool res, string answer, int id)> UnicastReadID(string port, int baud)
@@ -725,11 +725,11 @@ namespace Eco.Models
             if (adrs.Count() != adrs.Distinct().Count())
                 return (false, "Адреса должны быть уникальными");
 
-            if (configuration.EuModes.Where(a => a == EuMode.CombineB || a == EuMode.Separated).Count() > 8)
-                return (false, $"Кол-во активных каналов для стороны B не должно превышать {8}");
+            if (configuration.EuModes.Where(a => a == EuMode.CombineB || a == EuMode.Separated).Count() > DeviceConfiguration.MaxEUs)
+                return (false, $"Кол-во активных каналов для стороны B не должно превышать {DeviceConfiguration.MaxEUs}");
 
-            if (configuration.EuModes.Where(a => a == EuMode.CombineA || a == EuMode.Separated).Count() > 8)
-                return (false, $"Кол-во активных каналов для стороны А не должно превышать {8}");
+            if (configuration.EuModes.Where(a => a == EuMode.CombineA || a == EuMode.Separated).Count() > DeviceConfiguration.MaxEUs)
+                return (false, $"Кол-во активных каналов для стороны А не должно превышать {DeviceConfiguration.MaxEUs}");
 
             bool isOff = false;
             for (int eu_idx = 0; eu_idx < configuration.EuModes.Length; eu_idx++)
@@ -748,7 +748,7 @@ namespace Eco.Models
             if (configuration.SingleSide)
                 return (true, null);
 
-            for (int eu_idx = 0; eu_idx < 8; eu_idx++)
+            for (int eu_idx = 0; eu_idx < DeviceConfiguration.MaxEUs; eu_idx++)
             {
                 string cx = eu_idx == 0 ? "МЦ" : $"МР №{eu_idx}";
 
@@ -974,13 +974,13 @@ namespace Eco.Models
                             {
                                 for (int i = 0; i < Quantity; i++)
                                 {
-                                    (bool, string, EventLogItem) ei = await controller.GetEventLogItem(Quantity - 1 - i, 1);
-                                    if (ei.Item1)
+                                    var ei = await controller.GetEventLogItem(Quantity - 1 - i, 1);
+                                    if (ei.Ok)
                                     {
-                                        ei.Item3.Number = i + 1;
+                                        ei.Item.Number = i + 1;
                                         list.Add(new EventEco5VM()
                                         {
-                                            Event = ei.Item3
+                                            Event = ei.Item
                                         });
                                         processed?.Invoke(i * 100 / Quantity);
                                     }
