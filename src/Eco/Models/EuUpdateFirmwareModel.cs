@@ -18,13 +18,13 @@ namespace Eco.Models
     class EuUpdateFirmwareModel : IDisposable
     {
         private readonly string ComString;
-        private readonly LorrerenAsync async = null;
+        private readonly LorrerenAsync lorreren = null;
         private readonly object _locker;
 
         public EuUpdateFirmwareModel(string comPort, int baud)
         {
             ComString = comPort;
-            async = new LorrerenAsync(ComString, baud, false, string.Empty);
+            lorreren = new LorrerenAsync(ComString, baud, false, string.Empty);
             _locker = new object();
         }
 
@@ -37,7 +37,7 @@ namespace Eco.Models
                 {
                     lock (_locker)
                     {
-                        var (ok, err, euInfo) = async.GetEUInfo(addr, i);
+                        var (ok, err, euInfo) = lorreren.GetEUInfo(addr, i);
                         if (ok)
                         {
                             infos.Add(new EuInfoData
@@ -64,7 +64,7 @@ namespace Eco.Models
 
             return await Task.Run(async () =>
             {
-                var res = async.SwitchEuToFirmwareUpdateMode(addr, index, passBytes);
+                var res = lorreren.SwitchEuToFirmwareUpdateMode(addr, index, passBytes);
                 if (!res.Ok)
                     return (false, res.Error);
 
@@ -73,19 +73,19 @@ namespace Eco.Models
                 int size = 32;
                 for (int i = 0; i < (firmware.Length + size - 1) / size; i++)
                 {
-                    var set_address = async.EuSetStartAddress(addr, index, i * size, Math.Min(size, firmware.Length - i * size));
+                    var set_address = lorreren.EuSetStartAddress(addr, index, i * size, Math.Min(size, firmware.Length - i * size));
                     if (!set_address.Ok)
                         return (false, set_address.Error);
 
                     var chunk = firmware.Skip(i * size).Take(size).ToArray();
-                    var write = async.EuWriteFirmwareBlock(addr, index, chunk);
+                    var write = lorreren.EuWriteFirmwareBlock(addr, index, chunk);
                     if (!write.Ok)
                         return (false, write.Error);
 
                     process?.Invoke(i, (firmware.Length + size - 1) / size);
                 }
 
-                var apply = async.EuApplyFirmware(addr, index);
+                var apply = lorreren.EuApplyFirmware(addr, index);
                 if (!apply.Ok)
                     return (false, apply.Error);
 
@@ -97,7 +97,7 @@ namespace Eco.Models
         {
             lock (_locker)
             {
-                async?.Dispose();
+                lorreren?.Dispose();
             }
         }
     }

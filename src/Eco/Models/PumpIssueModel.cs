@@ -16,7 +16,7 @@ namespace Eco.Models
 
     public class PumpIssueModel : IDisposable
     {
-        readonly LorrerenAsync async = null;
+        readonly LorrerenAsync lorreren = null;
         private readonly string ComString;
         private readonly bool hasMirror;
         private readonly object _locker;
@@ -26,7 +26,7 @@ namespace Eco.Models
         {
             this.hasMirror = false;
             ComString = comPort;
-            async = new LorrerenAsync(ComString, baud, hasMirror, string.Empty);
+            lorreren = new LorrerenAsync(ComString, baud, hasMirror, string.Empty);
             _locker = new object();
         }
 
@@ -36,7 +36,7 @@ namespace Eco.Models
             {
                 lock (_locker)
                 {
-                    var (ok, err) = async.WriteParamRequest(adr, param, value, pass);
+                    var (ok, err) = lorreren.WriteParamRequest(adr, param, value, pass);
                     return ok;
                 }
             });
@@ -48,7 +48,7 @@ namespace Eco.Models
             {
                 lock (_locker)
                 {
-                    var (ok, err, val) = async.ReadParamRequest(adr, param);
+                    var (ok, err, val) = lorreren.ReadParamRequest(adr, param);
                     if (ok)
                         return val;
                     else
@@ -63,7 +63,7 @@ namespace Eco.Models
             {
                 lock (_locker)
                 {
-                    var (ok, err, val) = async.ReadDose(adr);
+                    var (ok, err, val) = lorreren.ReadDose(adr);
                     if (ok)
                         return val;
                     else
@@ -72,7 +72,7 @@ namespace Eco.Models
             });
         }
 
-        public string GetOperationLog() => async?.GetOperationLog();
+        public string GetOperationLog() => lorreren?.GetOperationLog();
 
         private async Task<(bool Ok, string Error)> ProcessCmd(Func<int, (bool Ok, string Error)> actions, int adr, string onfail)
         {
@@ -95,24 +95,24 @@ namespace Eco.Models
             {
                 lock (_locker)
                 {
-                    var set_price = async.SetPrice(adr, price);
+                    var set_price = lorreren.SetPrice(adr, price);
                     if (!set_price.Ok)
                         return (false, "Ошибка установки цены. Команда не принята контроллером");
 
                     if (isMoney)
                     {
-                        var set_money = async.SetMoney(adr, value);
+                        var set_money = lorreren.SetMoney(adr, value);
                         if (!set_money.Ok)
                             return (false, "Ошибка установки стоимости. Команда не принята контроллером");
                     }
                     else
                     {
-                        var set_volume = async.SetVolume(adr, value);
+                        var set_volume = lorreren.SetVolume(adr, value);
                         if (!set_volume.Ok)
                             return (false, "Ошибка установки стоимости. Команда не принята контроллером");
                     }
 
-                    var sanct = async.Sanction(adr);
+                    var sanct = lorreren.Sanction(adr);
                     if (!sanct.Ok)
                         return (false, "Ошибка санкционирования налива. Команда не принята контроллером");
 
@@ -127,11 +127,11 @@ namespace Eco.Models
             {
                 lock (_locker)
                 {
-                    var get_dose = async.ReadDose(adr);
+                    var get_dose = lorreren.ReadDose(adr);
                     if (!get_dose.Ok)
                         return (false, 0, "Ошибка санкционирования налива. Не удалось прочитать дозу с БМУ");
 
-                    var sanct = async.Sanction(adr);
+                    var sanct = lorreren.Sanction(adr);
                     if (!sanct.Ok)
                         return (false, 0, "Ошибка санкционирования налива. Команда не принята контроллером");
 
@@ -148,49 +148,49 @@ namespace Eco.Models
                 {
                     if (!isConfigured)
                     {
-                        var decimal_count = async.ReadParamRequest(adr, 35);
-                        var price_size = async.ReadParamRequest(adr, 34);
-                        var dose_size = async.ReadParamRequest(adr, 36);
+                        var decimal_count = lorreren.ReadParamRequest(adr, 35);
+                        var price_size = lorreren.ReadParamRequest(adr, 34);
+                        var dose_size = lorreren.ReadParamRequest(adr, 36);
                         if (decimal_count.Ok && decimal_count.Value.HasValue &&
                             price_size.Ok && price_size.Value.HasValue &&
                             dose_size.Ok && dose_size.Value.HasValue)
                         {
-                            async.SetValuesSize(decimal_count.Value.Value, price_size.Value.Value, dose_size.Value.Value);
+                            lorreren.SetValuesSize(decimal_count.Value.Value, price_size.Value.Value, dose_size.Value.Value);
                             isConfigured = true;
                         }
                         else
                         {
-                            var get_type = async.GetType(adr);
+                            var get_type = lorreren.GetType(adr);
                             if (get_type.Ok)
                             {
                                 switch (get_type.pumpType.ToUpper())
                                 {
                                     case "A":
-                                        async.SetValuesSize(6, 6, 4);
+                                        lorreren.SetValuesSize(6, 6, 4);
                                         break;
                                     case "B":
-                                        async.SetValuesSize(6, 8, 6);
+                                        lorreren.SetValuesSize(6, 8, 6);
                                         break;
                                     case "C":
-                                        async.SetValuesSize(6, 6, 4);
+                                        lorreren.SetValuesSize(6, 6, 4);
                                         break;
                                     case "D":
-                                        async.SetValuesSize(6, 6, 4);
+                                        lorreren.SetValuesSize(6, 6, 4);
                                         break;
                                     case "E":
-                                        async.SetValuesSize(6, 6, 4);
+                                        lorreren.SetValuesSize(6, 6, 4);
                                         break;
                                     case "F":
-                                        async.SetValuesSize(6, 8, 6);
+                                        lorreren.SetValuesSize(6, 8, 6);
                                         break;
                                     case "G":
-                                        async.SetValuesSize(6, 8, 6);
+                                        lorreren.SetValuesSize(6, 8, 6);
                                         break;
                                     case "H":
-                                        async.SetValuesSize(5, 7, 4);
+                                        lorreren.SetValuesSize(5, 7, 4);
                                         break;
                                     default:
-                                        async.SetValuesSize(6, 6, 4);
+                                        lorreren.SetValuesSize(6, 6, 4);
                                         break;
                                 }
 
@@ -199,8 +199,8 @@ namespace Eco.Models
                         }
                     }
 
-                    var status = async.GetStatus(adr);
-                    var trans = async.FullTransactionReq(adr);
+                    var status = lorreren.GetStatus(adr);
+                    var trans = lorreren.FullTransactionReq(adr);
 
                     if (status.Ok && trans.Ok)
                     {
@@ -226,38 +226,38 @@ namespace Eco.Models
         {
             return await Task.Run(() =>
             {
-                var status = async.GetStatus(adr);
+                var status = lorreren.GetStatus(adr);
                 return status.Ok;
             });
         }
 
         public async Task<(bool Ok, string Error)> Start(int adr)
         {
-            return await ProcessCmd(async.Start, adr, "Ошибка пуска насоса.Команда не принята контроллером");
+            return await ProcessCmd(lorreren.Start, adr, "Ошибка пуска насоса.Команда не принята контроллером");
         }
 
         public async Task<(bool Ok, string Error)> Stop(int adr)
         {
-            return await ProcessCmd(async.Reset, adr, "Ошибка остановки насоса. Команда не принята контроллером");
+            return await ProcessCmd(lorreren.Reset, adr, "Ошибка остановки насоса. Команда не принята контроллером");
         }
 
         public async Task<(bool Ok, string Error)> Continue(int adr)
         {
-            var (Ok, Error) = await ProcessCmd(async.Confirm, adr, "Ошибка продолжения налива. Команда не принята контроллером");
+            var (Ok, Error) = await ProcessCmd(lorreren.Confirm, adr, "Ошибка продолжения налива. Команда не принята контроллером");
             if (!Ok)
                 return (Ok, Error);
 
-            (Ok, Error) = await ProcessCmd(async.Leaving, adr, "Ошибка продолжения налива. Команда не принята контроллером");
+            (Ok, Error) = await ProcessCmd(lorreren.Leaving, adr, "Ошибка продолжения налива. Команда не принята контроллером");
             if (!Ok)
                 return (Ok, Error);
 
-            (Ok, Error) = await ProcessCmd(async.Sanction, adr, "Ошибка продолжения налива. Команда не принята контроллером");
+            (Ok, Error) = await ProcessCmd(lorreren.Sanction, adr, "Ошибка продолжения налива. Команда не принята контроллером");
             return (Ok, Error);
         }
 
         public async Task<(bool Ok, string Error)> Reset(int adr)
         {
-            return await ProcessCmd(async.Confirm, adr, "Ошибка сброса транзакции. Команда не принята контроллером");
+            return await ProcessCmd(lorreren.Confirm, adr, "Ошибка сброса транзакции. Команда не принята контроллером");
         }
 
         public async Task<(bool Ok, string Error, long Total)> Total(int adr)
@@ -267,7 +267,7 @@ namespace Eco.Models
                 lock (_locker)
                 {
                     long result = 0;
-                    var total = async.TotalRequest(adr);
+                    var total = lorreren.TotalRequest(adr);
                     if (total.Ok)
                     {
                         result = total.Total;
@@ -283,7 +283,7 @@ namespace Eco.Models
         {
             lock (_locker)
             {
-                async?.Dispose();
+                lorreren?.Dispose();
             }
         }
     }

@@ -61,55 +61,52 @@ namespace Eco.Models
 
         public async Task<(bool Ok, string Error, int Dose)> ReadDose(int address)
         {
-            using (LorrerenAsync async = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            using (LorrerenAsync lorreren = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
             {
-                return await Task.Run(() => async.ReadDose(address));
+                return await Task.Run(() => lorreren.ReadDose(address));
             }
         }
 
         public async Task<(bool Ok, string Error, string ChipID)> GetChipID(int address)
         {
-            using (LorrerenAsync async = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            using (LorrerenAsync lorreren = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
             {
-                var configTuple = await Task.Run(() => async.GetChipUID(address));
-                return configTuple;
+                return await Task.Run(() => lorreren.GetChipUID(address));
             }
         }
 
         public async Task<(bool Ok, string Error, byte[] Config)> GetConfiguration(int address)
         {
-            using (LorrerenAsync async = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            using (LorrerenAsync lorreren = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
             {
-                var configTuple = await Task.Run(() => async.ReadParamRequestArrType(address, 904));
-                return configTuple;
+                return await Task.Run(() => lorreren.ReadParamRequestArrType(address, 904));
             }
         }
 
         public async Task<(bool Ok, string Error)> WriteConfiguration(int address, byte[] config, string password)
         {
-            using (LorrerenAsync async = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            using (LorrerenAsync lorreren = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
             {
-                var writeTuple = await Task.Run(() => async.WriteParamRequestArrType(address, 904, config, System.Text.Encoding.UTF8.GetBytes(password)));
-                return writeTuple;
+                return await Task.Run(() => lorreren.WriteParamRequestArrType(address, 904, config, System.Text.Encoding.UTF8.GetBytes(password)));
             }
         }
 
         public async Task<GetParametersResult> GetParameters(int address, int[] numbers, Action<int, int> Processed = null)
         {
-            using (LorrerenAsync async = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            using (LorrerenAsync lorreren = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
             {
                 GetParametersResult result = new GetParametersResult()
                 {
                     Params = new List<ParameterValue>()
                 };
 
-                var res = await Task.Run(() =>
+                return await Task.Run(() =>
                 {
                     int rd = 0;
                     int total = numbers.Length;
                     foreach (var number in numbers)
                     {
-                        var (ok, err, val) = async.ReadParamRequest(address, number);
+                        var (ok, err, val) = lorreren.ReadParamRequest(address, number);
                         if (ok)
                         {
                             result.Params.Add(new ParameterValue()
@@ -130,27 +127,25 @@ namespace Eco.Models
 
                     return result;
                 });
-
-                return res;
             }
         }
 
         public async Task<GetParametersResult> GetParameters((int Address, int Number, int? Channel)[] numbers, Action<int, int> Processed = null)
         {
-            using (LorrerenAsync async = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            using (LorrerenAsync lorreren = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
             {
                 GetParametersResult result = new GetParametersResult()
                 {
                     Params = new List<ParameterValue>()
                 };
 
-                var res = await Task.Run(() =>
+                return await Task.Run(() =>
                 {
                     int rd = 0;
                     int total = numbers.Length;
                     foreach (var (Address, Number, Channel) in numbers)
                     {
-                        var (ok, err, val) = async.ReadParamRequest(Address, Number);
+                        var (ok, err, val) = lorreren.ReadParamRequest(Address, Number);
                         if (ok)
                         {
                             result.Params.Add(new ParameterValue()
@@ -172,53 +167,49 @@ namespace Eco.Models
 
                     return result;
                 });
-
-                return res;
             }
         }
 
         public async Task<bool> WriteParameter(int address, int number, int value, string password)
         {
             var pwdBytes = System.Text.Encoding.UTF8.GetBytes(password);
-            using (LorrerenAsync async = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            using (LorrerenAsync lorreren = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
             {
-                var ok = await Task.Run(() =>
+                return await Task.Run(() =>
                 {
-                    var (Ok, Error) = async.WriteParamRequest(address, number, value, pwdBytes);
+                    var (Ok, Error) = lorreren.WriteParamRequest(address, number, value, pwdBytes);
                     if (Ok)
                         return true;
                     else
                         return false;
                 });
-
-                return ok;
             }
         }
 
         public async Task<(bool Ok, long Total)> ReadTotal(int address)
         {
-            using (LorrerenAsync async = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            using (LorrerenAsync lorreren = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
             {
-                var (Ok, Error, Total) = await Task.Run(() => async.TotalRequest(address));
+                var (Ok, Error, Total) = await Task.Run(() => lorreren.TotalRequest(address));
                 return (Ok, Total);
             }
         }
 
         public async Task WriteCommonParameter(int paramNumber, int paramValue)
         {
-            using (LorrerenAsync async = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            using (LorrerenAsync lorreren = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
             {
-                await Task.Run(() => async.WriteCommonParam(paramNumber, paramValue));
+                await Task.Run(() => lorreren.WriteCommonParam(paramNumber, paramValue));
             }
         }
 
         public async Task<int?> ReadID()
         {
-            using (LorrerenAsync async = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            using (LorrerenAsync lorreren = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
             {
                 return await Task.Run(() =>
                 {
-                    var (Ok, Error, Val) = async.ReadID();
+                    var (Ok, Error, Val) = lorreren.ReadID();
                     if (Ok)
                         return Val;
 
@@ -229,13 +220,13 @@ namespace Eco.Models
 
         public async Task<(int? Address, int? Type)> ReadAddressByID(int id, int idx)
         {
-            using (LorrerenAsync async = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            using (LorrerenAsync lorreren = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
             {
                 int? adr = null;
                 int? type = null;
                 await Task.Run(() =>
                 {
-                    var res = async.ReadAddressByID(id, idx);
+                    var res = lorreren.ReadAddressByID(id, idx);
                     if (res.Ok)
                     {
                         adr = res.Adr;
@@ -249,11 +240,11 @@ namespace Eco.Models
 
         public async Task<bool> WriteAddressByID(int id, int idx, int address, int mode)
         {
-            using (LorrerenAsync async = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            using (LorrerenAsync lorreren = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
             {
                 return await Task.Run(() =>
                 {
-                    var (Ok, Error) = async.WriteAddressByID(id, idx, address, mode);
+                    var (Ok, Error) = lorreren.WriteAddressByID(id, idx, address, mode);
                     return Ok;
                 });
             }
@@ -261,11 +252,11 @@ namespace Eco.Models
 
         public async Task<bool> WriteTotal(int address, int total)
         {
-            using (LorrerenAsync async = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            using (LorrerenAsync lorreren = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
             {
                 return await Task.Run(() =>
                 {
-                    var (Ok, Error) = async.WriteTotal(address, total);
+                    var (Ok, Error) = lorreren.WriteTotal(address, total);
                     return Ok;
                 });
             }
@@ -273,64 +264,60 @@ namespace Eco.Models
 
         public async Task<LorrerenAsync.LorrerenTransactionInfo> ReadLastDose(int address)
         {
-            using (LorrerenAsync aztasync = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            using (LorrerenAsync lorreren = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
             {
-                var trans = await Task.Run(() =>
+                return await Task.Run(() =>
                 {
-                    var getDecimalTuple = aztasync.ReadParamRequest(address, 35);
-                    var priceTuple = aztasync.ReadParamRequest(address, 34);
-                    var getDoseTuple = aztasync.ReadParamRequest(address, 36);
+                    var getDecimalTuple = lorreren.ReadParamRequest(address, 35);
+                    var priceTuple = lorreren.ReadParamRequest(address, 34);
+                    var getDoseTuple = lorreren.ReadParamRequest(address, 36);
 
                     if (getDecimalTuple.Ok && getDecimalTuple.Value.HasValue &&
                        priceTuple.Ok && priceTuple.Value.HasValue &&
                        getDoseTuple.Ok && getDoseTuple.Value.HasValue)
                     {
-                        aztasync.SetValuesSize(getDecimalTuple.Value.Value, priceTuple.Value.Value, getDoseTuple.Value.Value);
+                        lorreren.SetValuesSize(getDecimalTuple.Value.Value, priceTuple.Value.Value, getDoseTuple.Value.Value);
                         Thread.Sleep(1000);
                     }
 
-                    var transTuple = aztasync.FullTransactionReq(address);
+                    var transTuple = lorreren.FullTransactionReq(address);
                     if (transTuple.Ok)
                         return transTuple.Transaction;
 
                     return null;
                 });
-
-                return trans;
             }
         }
 
         public async Task<int?> GetEventsCount(int address)
         {
-            using (LorrerenAsync aztasync = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            using (LorrerenAsync lorreren = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
             {
-                var resultTuple = await Task.Run(() =>
+                return await Task.Run(() =>
                 {
-                    var eventTuple = aztasync.GetEvent(address, 0);
+                    var eventTuple = lorreren.GetEvent(address, 0);
                     if (eventTuple.Ok)
                         return eventTuple.Event.Quantity;
 
                     return 0;
                 });
-
-                return resultTuple;
             }
         }
 
         public async Task<(bool Ok, string Error, List<LorrerenAsync.LorrerenEvent> Events)> GetEvents(int address, Action<int> processed = null)
         {
-            using (LorrerenAsync aztasync = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            using (LorrerenAsync lorreren = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
             {
-                var aaa = await Task.Run(() =>
+                return await Task.Run(() =>
                 {
                     List<LorrerenAsync.LorrerenEvent> events = new List<LorrerenAsync.LorrerenEvent>();
-                    var resultTuple = aztasync.GetEvent(address, 0);
+                    var resultTuple = lorreren.GetEvent(address, 0);
 
                     if (resultTuple.Ok && resultTuple.Event.Quantity > 0)
                     {
                         for (var ev = 0; ev < resultTuple.Event.Quantity; ev++)
                         {
-                            var evResult = aztasync.GetEvent(address, ev);
+                            var evResult = lorreren.GetEvent(address, ev);
                             if (evResult.Ok)
                             {
                                 var evRecord = evResult.Event;
@@ -347,41 +334,34 @@ namespace Eco.Models
                     else
                        return (false, resultTuple.Error, null);
                 });
-
-                return aaa;
             }
         }
 
         public async Task<(bool Ok, string Error, bool IsEco5)> IsEco5Controller(int address)
         {
-            using (LorrerenAsync async = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            using (LorrerenAsync lorreren = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
             {
-                var result = await Task.Run(() =>
+                return await Task.Run(() =>
                 {
-                    var res = async.ReadParamRequest(address, 997);
-                    var (Ok, Error, Val) = res;
+                    var (Ok, Error, Val) = lorreren.ReadParamRequest(address, 997);
                     if (Ok)
                         return (true, null, Val.HasValue && Val.Value >= 1000);
                     else
                         return (false, Error, false);
                 });
-
-                return result;
             }
         }
 
         public async Task<bool> SwitchToConfigurationProtocol(int address)
         {
-            using (LorrerenAsync async = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
+            using (LorrerenAsync lorreren = new LorrerenAsync(ComString, Baud, HasMirror, string.Empty))
             {
-                var res = await Task.Run(() =>
+                return await Task.Run(() =>
                 {
                     var pass = System.Text.Encoding.ASCII.GetBytes("DEVICE_PASSWORD");
-                    var (Ok, Error) = async.WriteParamRequest(address, 997, 1, pass);
+                    var (Ok, Error) = lorreren.WriteParamRequest(address, 997, 1, pass);
                     return Ok;
                 });
-
-                return res;
             }
         }
     }
