@@ -32,9 +32,9 @@ namespace Eco.Models.Downloader
             bufOut[cnt1++] = 0;
             bufOut[cnt1++] = 4;     //command
 
-            int kkk = CRC16.Updcrc(bufOut, 1, 5);
-            bufOut[6] = (byte)(kkk & 0xff);
-            bufOut[7] = (byte)((kkk >> 8) & 0xff);
+            int crc = CRC16.Updcrc(bufOut, 1, 5);
+            bufOut[6] = (byte)(crc & 0xff);
+            bufOut[7] = (byte)((crc >> 8) & 0xff);
 
             string st;
 
@@ -76,9 +76,9 @@ namespace Eco.Models.Downloader
                 bufOut[cnt1++] = first_block[i];
             }
 
-            int kkk1 = CRC16.Updcrc(bufOut, 1, 519);
-            bufOut[cnt1++] = (byte)(kkk1 & 0xff);
-            bufOut[cnt1++] = (byte)((kkk1 >> 8) & 0xff);
+            int crc = CRC16.Updcrc(bufOut, 1, 519);
+            bufOut[cnt1++] = (byte)(crc & 0xff);
+            bufOut[cnt1++] = (byte)((crc >> 8) & 0xff);
 
             bufInt[5] = 0;
 
@@ -206,33 +206,33 @@ namespace Eco.Models.Downloader
 
             if (ProtType == PROT_TYPE.PROT_LORREREN)
             {
-                byte[] vvv = new byte[9];
-                vvv[0] = (byte)'O';
-                vvv[1] = (byte)'Q';
-                vvv[2] = (byte)'Q';
-                Array.Copy(password, 0, vvv, 3, 6);
+                byte[] request = new byte[9];
+                request[0] = (byte)'O';
+                request[1] = (byte)'Q';
+                request[2] = (byte)'Q';
+                Array.Copy(password, 0, request, 3, 6);
 
-                int ll = LorrerenHelperDwld.MakeLorrerenPacket(bufOut, Adr, vvv, 9);
-                string pswrone = null;
-                string err = LorrerenHelperDwld.SendReceive(DownloaderPort, Baud, bufOut, ll, bufIn, out int _, out bool adkn);
+                int requestLength = LorrerenHelperDwld.MakeLorrerenPacket(bufOut, Adr, request, 9);
+                string passwordError = null;
+                string err = LorrerenHelperDwld.SendReceive(DownloaderPort, Baud, bufOut, requestLength, bufIn, out int _, out bool ack);
 
                 if (string.IsNullOrEmpty(err))
                 {
-                    if (!adkn)
+                    if (!ack)
                     {
                         if (bufIn[0] == 0x18)
-                            pswrone = "Неверный пароль для этого контроллера";
+                            passwordError = "Неверный пароль для этого контроллера";
                         else
-                            pswrone = "Контроллер не переведен в режим тарировки";
+                            passwordError = "Контроллер не переведен в режим тарировки";
                     }
                 }
 
 
-                if (pswrone != null)
+                if (passwordError != null)
                 {
                     DownloaderPort.Close();
                     DownloaderPort.Dispose();
-                    Error = pswrone;
+                    Error = passwordError;
                     State = DOWNLOADER_STATE.ERROR;
                     return;
                 }
@@ -458,33 +458,33 @@ namespace Eco.Models.Downloader
 
             if (ProtType == PROT_TYPE.PROT_LORREREN)
             {
-                byte[] vvv = new byte[9];
-                vvv[0] = (byte)'O';
-                vvv[1] = (byte)'Q';
-                vvv[2] = (byte)'Q';
-                Array.Copy(password, 0, vvv, 3, 6);
+                byte[] request = new byte[9];
+                request[0] = (byte)'O';
+                request[1] = (byte)'Q';
+                request[2] = (byte)'Q';
+                Array.Copy(password, 0, request, 3, 6);
 
-                int ll = LorrerenHelperDwld.MakeLorrerenPacket(bufOut, Adr, vvv, 9);
-                string pswrone = null;
-                string err = LorrerenHelperDwld.SendReceive(DownloaderPort, Baud, bufOut, ll, bufIn, out int qq, out bool adkn);
+                int requestLength = LorrerenHelperDwld.MakeLorrerenPacket(bufOut, Adr, request, 9);
+                string passwordError = null;
+                string err = LorrerenHelperDwld.SendReceive(DownloaderPort, Baud, bufOut, requestLength, bufIn, out int responseLength, out bool ack);
 
                 if (string.IsNullOrEmpty(err))
                 {
-                    if (!adkn)
+                    if (!ack)
                     {
                         if (bufIn[0] == 0x18)
-                            pswrone = "Неверный пароль для этого контроллера";
+                            passwordError = "Неверный пароль для этого контроллера";
                         else
-                            pswrone = "Контроллер не переведен в режим тарировки";
+                            passwordError = "Контроллер не переведен в режим тарировки";
                     }
                 }
 
 
-                if (pswrone != null)
+                if (passwordError != null)
                 {
                     DownloaderPort.Close();
                     DownloaderPort.Dispose();
-                    Error = pswrone;
+                    Error = passwordError;
                     State = DOWNLOADER_STATE.ERROR;
                     return;
                 }
@@ -592,7 +592,7 @@ namespace Eco.Models.Downloader
                 ProcessState = (Part * 100) / 64;
             }
 
-            uint ooo = CheckCRc(fBuffer2, 0 + 8, BitConverter.ToInt32(fBuffer2, 0 + 4) - 4);
+            uint crc = CheckCRc(fBuffer2, 0 + 8, BitConverter.ToInt32(fBuffer2, 0 + 4) - 4);
 
             if (!string.IsNullOrEmpty(Error))
                 return;
