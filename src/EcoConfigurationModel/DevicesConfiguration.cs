@@ -16,7 +16,7 @@ namespace EcoConfigurationModel
     {
         public byte[] Uid { get; set; } = new byte[12];
         public DeviceFirmwareInfo FirmwareInfoBinded { get; set; }
-        public DeviceFirmwareInfo FirmwareInfoСurrent { get; set; }
+        public DeviceFirmwareInfo FirmwareInfoCurrent { get; set; }
         public DeviceType DevType { get; set; }
         public int? ChannelIndex { get; set; }
         public int? SideIndex { get; set; }
@@ -72,20 +72,20 @@ namespace EcoConfigurationModel
                 dev.FirmwareInfoBinded.BootSign = BitConverter.ToUInt32(data, index);
                 index += 4;
 
-                dev.FirmwareInfoСurrent = new DeviceFirmwareInfo();
-                dev.FirmwareInfoСurrent.HardareVersion = BitConverter.ToInt16(data, index);
+                dev.FirmwareInfoCurrent = new DeviceFirmwareInfo();
+                dev.FirmwareInfoCurrent.HardareVersion = BitConverter.ToInt16(data, index);
                 index += 2;
 
-                dev.FirmwareInfoСurrent.SoftwareVersion = BitConverter.ToInt16(data, index);
+                dev.FirmwareInfoCurrent.SoftwareVersion = BitConverter.ToInt16(data, index);
                 index += 2;
 
-                dev.FirmwareInfoСurrent.FirmwareSign = BitConverter.ToUInt32(data, index);
+                dev.FirmwareInfoCurrent.FirmwareSign = BitConverter.ToUInt32(data, index);
                 index += 4;
 
-                dev.FirmwareInfoСurrent.BootVersion = BitConverter.ToInt16(data, index);
+                dev.FirmwareInfoCurrent.BootVersion = BitConverter.ToInt16(data, index);
                 index += 2;
 
-                dev.FirmwareInfoСurrent.BootSign = BitConverter.ToUInt32(data, index);
+                dev.FirmwareInfoCurrent.BootSign = BitConverter.ToUInt32(data, index);
                 index += 4;
 
                 byte devType = data[index++];

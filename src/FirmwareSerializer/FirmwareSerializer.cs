@@ -64,7 +64,7 @@ namespace FirmwareSerializer
 				if (versionLength > MAX_DESCRIPTION_LENGTH)
 					throw new Exception("Превышена длина описания прошивки");
 				
-				var version1 = Encoding.UTF8.GetString(file, currentPosition, versionLength);
+				var firmwareVersion = Encoding.UTF8.GetString(file, currentPosition, versionLength);
 				currentPosition += versionLength;
 
 				var deviceType = BitConverter.ToInt32(file, currentPosition);
@@ -83,7 +83,7 @@ namespace FirmwareSerializer
 				{
 					EncFileContent = contentEncFile,
 					HardwareId = deviceType,
-					Version = version1
+					Version = firmwareVersion
 				};
 
 				firmwares.Add(firmware);

@@ -21,11 +21,11 @@ abstract class Eco5DeviceBaseVM : BindableBase
 		IsOnline = info.IsOnline;
 
 		Version = string.Format("{0:000}.{1:000} ({2:X8})\r\n {3} ({4:X8})",
-								info.FirmwareInfoСurrent?.HardareVersion,
-								info.FirmwareInfoСurrent?.SoftwareVersion,
-								info.FirmwareInfoСurrent?.FirmwareSign,
-								info.FirmwareInfoСurrent?.BootVersion,
-								info.FirmwareInfoСurrent?.BootSign);
+								info.FirmwareInfoCurrent?.HardareVersion,
+								info.FirmwareInfoCurrent?.SoftwareVersion,
+								info.FirmwareInfoCurrent?.FirmwareSign,
+								info.FirmwareInfoCurrent?.BootVersion,
+								info.FirmwareInfoCurrent?.BootSign);
 	}
 
 	public Validate Validator { get; set; }

@@ -2,10 +2,10 @@ using System.Text;
 
 namespace EcoConfigurationModel
 {
-    public class IStringBuilderLogger : ILogger
+    public class StringBuilderLogger : ILogger
     {
         private readonly StringBuilder _sb;
-        public IStringBuilderLogger()
+        public StringBuilderLogger()
         {
             _sb = new StringBuilder();
         }
