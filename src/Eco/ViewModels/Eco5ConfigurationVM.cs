@@ -31,13 +31,13 @@ namespace Eco.ViewModels
 
                 if (error == null)
                 {
-                    var ands = Devices.Where(a =>
+                    var euIndexes = Devices.Where(a =>
                        {
                            var device = a as Eco5EuDeviceVM;
                            return device != null && device._euIndex.HasValue;
                        }).Select(a => a as Eco5EuDeviceVM).Select(a => a._euIndex.Value).ToArray();
-                    ands = ands.Concat(new int[] { 0 }).ToArray();
-                    var sensorsEu = Devices.Where(a => (a as Eco5SensorDeviceVM) != null && !ands.Contains((a as Eco5SensorDeviceVM)._selectedChannel))
+                    euIndexes = euIndexes.Concat(new int[] { 0 }).ToArray();
+                    var sensorsEu = Devices.Where(a => (a as Eco5SensorDeviceVM) != null && !euIndexes.Contains((a as Eco5SensorDeviceVM)._selectedChannel))
                         .Select(a => a as Eco5SensorDeviceVM).ToList();
                      
                     if (sensorsEu.Any())

@@ -298,7 +298,7 @@ namespace Eco.ViewModels
         public int[] SingleSideChannels { get; set; } = { 2, 3, 4, 5, 6 };
 
 
-        public EuConfigurationItemVM[] Settings { get; set; } = new EuConfigurationItemVM[8];
+        public EuConfigurationItemVM[] Settings { get; set; } = new EuConfigurationItemVM[Models.DeviceConfiguration.MaxEUs];
         public EuConfigurationItemSingleSideVM[] SingleSideSettings { get; set; } = new EuConfigurationItemSingleSideVM[6];
 
 
@@ -358,7 +358,7 @@ namespace Eco.ViewModels
             int a = 0;
             int b = 0;
 
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Models.DeviceConfiguration.MaxEUs; i++)
             {
                 if (Settings[i].Mode.EuMode == Models.EuMode.Separated)
                 {
@@ -380,7 +380,7 @@ namespace Eco.ViewModels
         {
             int sideAcounter = 0;
             int sideBcounter = 0;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Models.DeviceConfiguration.MaxEUs; i++)
             {
                 switch (Settings[i].Mode.EuMode)
                 {
@@ -421,13 +421,13 @@ namespace Eco.ViewModels
                 }
             }
 
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Models.DeviceConfiguration.MaxEUs; i++)
                 Settings[i].IsAlert = false;
             ActiveErrorText = null;
 
-            var addrA = Settings.Select(c => c.AddressSideA).Concat(Settings.Select(cc => cc.AddressSideB)).ToArray();
+            var addresses = Settings.Select(c => c.AddressSideA).Concat(Settings.Select(cc => cc.AddressSideB)).ToArray();
 
-            if (addrA.Count(c => c == null || c == 0) == addrA.Length)
+            if (addresses.Count(c => c == null || c == 0) == addresses.Length)
             {
                 for (int i = 0; i < Settings.Length; i++)
                 {
@@ -441,7 +441,7 @@ namespace Eco.ViewModels
                 return;
             }
 
-            if ((addrA[0] == null || addrA[0] == 0) && (addrA[8] == null || addrA[8] == 0))
+            if ((addresses[0] == null || addresses[0] == 0) && (addresses[8] == null || addresses[8] == 0))
             {
                 ActiveErrorText = "Адрес первого рукава должен быть указан в любом случае";
                 Settings[0].IsAlertSideA = true;
@@ -455,7 +455,7 @@ namespace Eco.ViewModels
                 Settings[i].IsAlertSideB = false;
             }
 
-            var dupls = addrA.Where(q => q != null && q != 0).GroupBy(q => q.Value).Where(q => q.Count() > 1).ToList();
+            var dupls = addresses.Where(q => q != null && q != 0).GroupBy(q => q.Value).Where(q => q.Count() > 1).ToList();
 
             if (dupls != null && dupls.Count != 0)
             {
@@ -526,17 +526,17 @@ namespace Eco.ViewModels
                     Settings[0].AddressSideA = SingleSideSettings[0].Address.GetValueOrDefault();
                     Settings[0].AddressSideB = SingleSideSettings[1].Address.GetValueOrDefault();
 
-                    int ss = (SingleSideSelectedChannels + 1) / 2;
-                    for (int i = ss; i < Settings.Length; i++)
+                    int unitsOn = (SingleSideSelectedChannels + 1) / 2;
+                    for (int i = unitsOn; i < Settings.Length; i++)
                         Settings[i].Mode = ChannelMode[0];
 
-                    if (ss > 1)
+                    if (unitsOn > 1)
                     {
                         Settings[1].Mode = ChannelMode[1];
                         Settings[1].AddressSideA = SingleSideSettings[2].Address.GetValueOrDefault();
                         Settings[1].AddressSideB = SingleSideSettings[3].Address.GetValueOrDefault();
                     }
-                    if (ss > 2)
+                    if (unitsOn > 2)
                     {
                         Settings[2].Mode = ChannelMode[1];
                         Settings[2].AddressSideA = SingleSideSettings[4].Address.GetValueOrDefault();
@@ -560,7 +560,7 @@ namespace Eco.ViewModels
             if (!conf.SingleSide)
             {
                 DeviceID = (conf.DeviceID * 10);
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < Models.DeviceConfiguration.MaxEUs; i++)
                 {
                     if (i < conf.EuModes.Length)
                     {
@@ -596,14 +596,14 @@ namespace Eco.ViewModels
             if (SingleSide)
             {
                 conf.SingleSide = true;
-                int ss = (SingleSideSelectedChannels + 1) / 2 - 1;
+                int lastUnitOn = (SingleSideSelectedChannels + 1) / 2 - 1;
 
                 for (int i = 0; i < 6; i++)
                 {
                     conf.AddressA[i] = 0;
                     conf.AddressB[i] = 0;
                     conf.EuModes[i] = Models.EuMode.Off;
-                    if (ss >= i)
+                    if (lastUnitOn >= i)
                         conf.EuModes[i] = Models.EuMode.Separated;
                     if (i < SingleSideSelectedChannels)
                         conf.AddressA[i] = SingleSideSettings[i].Address.Value;
@@ -612,7 +612,7 @@ namespace Eco.ViewModels
             else
             {
                 conf.SingleSide = false;
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < Models.DeviceConfiguration.MaxEUs; i++)
                 {
                     conf.EuModes[i] = Settings[i].Mode.EuMode;
                     conf.AddressA[i] = Settings[i].AddressSideA.GetValueOrDefault();

@@ -70,7 +70,7 @@ namespace Eco.ViewModels
                             SelectedDeviceAddress = result.Configuration.AddressB.Where(a => a > 0).First();
                     }
 
-                    var result1 = await Controller.ReadParameters(Controller.ParamList, SelectedPort,
+                    var paramsResult = await Controller.ReadParameters(Controller.ParamList, SelectedPort,
                         int.Parse(SelectedBaud), SelectedDeviceAddress,
                         (a, b) =>
                         {
@@ -79,7 +79,7 @@ namespace Eco.ViewModels
                         });
 
 
-                    if (result1.res)
+                    if (paramsResult.res)
                     {
                         Controller.ReloadAdjustParameters();
 
@@ -113,14 +113,14 @@ namespace Eco.ViewModels
                                     $"Текущее время в контроллере: {dt.time:yyyy-MM-dd HH:mm}.\r\nСкорректировать время?",
                                     MessageBoxButton.YesNo, MessageType.ConfirmationWithYesNo) == MessageBoxResult.Yes)
                                 {
-                                    var resultc = await Controller.CorrectDateTime(SelectedPort, int.Parse(SelectedBaud), SelectedDeviceAddress,
+                                    var correction = await Controller.CorrectDateTime(SelectedPort, int.Parse(SelectedBaud), SelectedDeviceAddress,
                                         Password);
-                                    if (resultc.result)
+                                    if (correction.result)
                                         Messagebox.Show(mbCaption,
                                             "Коррекция времени произведена успешно",
                                             MessageBoxButton.OK, MessageType.Information);
                                     else
-                                        Messagebox.Show(mbCaption, resultc.description,
+                                        Messagebox.Show(mbCaption, correction.description,
                                             MessageBoxButton.OK, MessageType.Error);
                                 }
                             }
@@ -132,7 +132,7 @@ namespace Eco.ViewModels
                                 MessageType.Error);
                     }
                     else
-                        Messagebox.Show(mbCaption, result1.answer, MessageBoxButton.OK,
+                        Messagebox.Show(mbCaption, paramsResult.answer, MessageBoxButton.OK,
                             MessageType.Error);
                 }
                 else
@@ -158,37 +158,37 @@ namespace Eco.ViewModels
                     return;
                 }
 
-                var E = $"{DeviceConfiguration.Compare(EuConfig.GetConfiguration(), EcoConfigurationReaden)}";
-                if (!string.IsNullOrEmpty(E))
+                var difference = $"{DeviceConfiguration.Compare(EuConfig.GetConfiguration(), EcoConfigurationReaden)}";
+                if (!string.IsNullOrEmpty(difference))
                 {
 
                     if (Messagebox.Show(mbCaption,
-                        $"Сохраняемая конфигурация отличается от конфигурации текущего контроллера. {E}. Сохранить конфигурацию на диск?",
+                        $"Сохраняемая конфигурация отличается от конфигурации текущего контроллера. {difference}. Сохранить конфигурацию на диск?",
                         MessageBoxButton.YesNo, MessageType.ConfirmationWithYesNo) == MessageBoxResult.No)
                         return;
                 }
 
-                var Params = Controller.ParamList.Where(a => a.Value.IsModified)
+                var modified = Controller.ParamList.Where(a => a.Value.IsModified)
                     .Select(a => a.Descr).ToArray();
 
-                if (Params.Any())
+                if (modified.Any())
                 {
-                    E = string.Join(",", Params.Select(a => a));
+                    difference = string.Join(",", modified.Select(a => a));
                     if (Messagebox.Show(mbCaption,
                         "В сохраняемой конфигурации имеются различия с текущими параметрами контроллера. " +
-                        $"{E}. Сохранить конфигурацию на диск?",
+                        $"{difference}. Сохранить конфигурацию на диск?",
                         MessageBoxButton.YesNo, MessageType.ConfirmationWithYesNo) == MessageBoxResult.No)
                         return;
                 }
 
-                Params = Controller.AdjustParamList.Where(a => a.Value.IsModified)
+                modified = Controller.AdjustParamList.Where(a => a.Value.IsModified)
                     .Select(a => a.Descr).ToArray();
-                if (Params.Any())
+                if (modified.Any())
                 {
-                    E = string.Join(",", Params.Select(a => a));
+                    difference = string.Join(",", modified.Select(a => a));
                     if (Messagebox.Show(mbCaption,
                         "В сохраняемой конфигурации имеются различия с текущими параметрами контроллера. " +
-                        $"{E}. Сохранить конфигурацию на диск?",
+                        $"{difference}. Сохранить конфигурацию на диск?",
                         MessageBoxButton.YesNo, MessageType.ConfirmationWithYesNo) == MessageBoxResult.No)
                         return;
 
@@ -245,23 +245,23 @@ namespace Eco.ViewModels
                         Controller.ReloadAdjustParameters();
                         Controller.ReloadParameters();
 
-                        var pr = newConfiguration.Parameters
+                        var fileNumbers = newConfiguration.Parameters
                             .Where(a => !a.Address.HasValue)
                             .Select(a => a.Number)
                             .OrderBy(a => a)
                             .ToList();
 
-                        var pp = Controller.ParamList
+                        var listNumbers = Controller.ParamList
                             .Where(a => !a.IsAddressParameter)
                             .Select(a => a.DeviceParameterNumber)
                             .OrderBy(a => a)
                             .ToList();
 
-                        var pz = pp
-                            .Except(pr)
+                        var missingNumbers = listNumbers
+                            .Except(fileNumbers)
                             .ToList();
 
-                        var prs = newConfiguration.Parameters
+                        var values = newConfiguration.Parameters
                             .Select(a => new ParameterValue
                             {
                                 Address = a.Address.GetValueOrDefault(),
@@ -270,15 +270,15 @@ namespace Eco.ViewModels
                                 ChannelIndex = a.Address.HasValue && a.Address.Value > 0 ? newConfiguration.DeviceConfiguration.GetAddressIndex(a.Address.Value) : (int?)null
                             })
                             .ToList();
-                        pz.ForEach(a => prs.Add(new ParameterValue
+                        missingNumbers.ForEach(a => values.Add(new ParameterValue
                         {
                             Number = a,
                             Value = null
                         }));
 
-                        EcoControllerModel.ApplyParameters(Controller.ParamList, prs, true);
+                        EcoControllerModel.ApplyParameters(Controller.ParamList, values, true);
 
-                        var adprs = newConfiguration.AdjustParameters
+                        var adjustValues = newConfiguration.AdjustParameters
                             .Select(a => new ParameterValue
                             {
                                 Address = a.Address.GetValueOrDefault(),
@@ -288,7 +288,7 @@ namespace Eco.ViewModels
                             })
                             .ToList();
 
-                        EcoControllerModel.ApplyParameters(Controller.AdjustParamList, adprs, true);
+                        EcoControllerModel.ApplyParameters(Controller.AdjustParamList, adjustValues, true);
 
                         ConfigurationFromFile = true;
                     }

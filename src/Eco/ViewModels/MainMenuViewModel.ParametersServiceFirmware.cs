@@ -443,12 +443,12 @@ namespace Eco.ViewModels
                             AllButtonEnable = true;
                             return;
                         }
-                        Firmware vv = version_check.FirstOrDefault();
+                        Firmware suitable = version_check.FirstOrDefault();
                         if (File.Exists(FirmwareFlagFile))
                             File.Delete(FirmwareFlagFile);
-                        File.WriteAllText(FirmwareFlagFile, JsonConvert.SerializeObject(new LastUpdateInfo() { Filename = Path.GetFileName(DownloadingFileName), FirmwareName = vv.Version }));
+                        File.WriteAllText(FirmwareFlagFile, JsonConvert.SerializeObject(new LastUpdateInfo() { Filename = Path.GetFileName(DownloadingFileName), FirmwareName = suitable.Version }));
                
-                        firmware = vv.EncFileContent;
+                        firmware = suitable.EncFileContent;
                     }
                     else
                     {
