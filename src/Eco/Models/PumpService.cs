@@ -324,7 +324,7 @@ namespace Eco.Models
                                 if (evRecord != null)
                                 {
                                     events.Add(evRecord);
-                                    processed?.Invoke((int)(ev * 100 / resultTuple.Event.Quantity));
+                                    processed?.Invoke(ev * 100 / resultTuple.Event.Quantity);
                                 }
                             }
                         }

@@ -577,10 +577,10 @@ namespace Eco.ViewModels
                     {
                         Boolean ext_acc = (version.Value % 100) >= 32;
                         Double w = (float)weigth.Value / (ext_acc ? 1000 : 100);
-                        Double imp = ((double)imp_for_litr.Value);
+                        Double imp = imp_for_litr.Value;
 
                         Double expected_weigth = ((double)SelectedPump.TotalVolume) / ((double)last.Value * 10) * w;
-                        Double expected_ratio = (expected_weigth) / ((double)1000 / imp);
+                        Double expected_ratio = (expected_weigth) / (1000 / imp);
 
                         if (expected_ratio >= 0.9 && expected_ratio <= 1.1)
                         {

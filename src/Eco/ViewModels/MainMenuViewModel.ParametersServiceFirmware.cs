@@ -365,7 +365,7 @@ namespace Eco.ViewModels
                 var update_result = await updater.UpdateFirmware(SelectedDeviceAddress, SelectedEu.Address, File.ReadAllBytes(EuFileName), Password, (a, b) => 
                 {
                     EuProgressText = $"{a}/{b}";
-                    EuDownloadingProgress = (int)(((float)a / (float)b) * 100d);
+                    EuDownloadingProgress = (int)(((float)a / b) * 100d);
                 });
 
                 if (update_result.res)

@@ -240,7 +240,7 @@ namespace Eco.Models.Pump
                     {
                         if (len == 3)
                         {
-                            if (rbuf[0] == 0x34)
+                            if (rbuf[0] == (byte)LorrerenStatus.ISSUE_COMPLITE_NORM)
                             {
                                 if (rbuf[1] == 0x31)
                                 {
@@ -392,7 +392,7 @@ namespace Eco.Models.Pump
                     return (true, null, uid);
                 }
                 else
-                    return (true, null, (string)null);
+                    return (true, null, null);
             }
             return (false, $"Нет ответа от запрашиваемого устройства. Адрес: {address}. {msg}", null);
         }
@@ -519,7 +519,7 @@ namespace Eco.Models.Pump
                 if (len != 1)
                 {
                     int id = (int)LorrerenHelper.LorrerenParse(rbuf, 0, 4);
-                    return (true, null, (int?)id);
+                    return (true, null, id);
                 }
                 return (true, null, null);
             }
@@ -955,7 +955,7 @@ namespace Eco.Models.Pump
             p.Write(sbuf, 0, l); //No waiting for a response
         }
 
-        private void AppendRecByte(int b) => bytes = bytes.Concat(new[] { (byte)b }.ToArray()).ToArray();
+        private void AppendRecByte(int b) => bytes = bytes.Concat(new[] { (byte)b }).ToArray();
 
         /// <summary>
         /// Отправка и прием данны
