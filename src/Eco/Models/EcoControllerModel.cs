@@ -79,14 +79,14 @@ namespace Eco.Models
         {
             int base0sForBar = 10;
             int[] externalAccBarModificators = { 101, 162, 186, 187, 194, 195 };
-            List<Parameter> ta = list.Where(a => a.IsAddressParameter).ToList();
-            ta.ForEach(a => list.Remove(a));
+            List<Parameter> addressParameters = list.Where(a => a.IsAddressParameter).ToList();
+            addressParameters.ForEach(a => list.Remove(a));
 
             foreach (var res in values)
             {
                 if (res.Value != null && res.Valid)
                 {
-                    Parameter parameter = ta.FirstOrDefault(a => a.IsAddressParameter && a.DeviceParameterNumber == res.Number);
+                    Parameter parameter = addressParameters.FirstOrDefault(a => a.IsAddressParameter && a.DeviceParameterNumber == res.Number);
                     if (parameter != null)
                     {
                         parameter.Address = res.Address;
@@ -114,8 +114,8 @@ namespace Eco.Models
 
                         if (extAcc && externalAccBarModificators.Contains(res.Number))
                         {
-                            StringValue adr = (StringValue)par.Value;
-                            adr.Mul = adr.Mul / base0sForBar;
+                            StringValue scaled = (StringValue)par.Value;
+                            scaled.Mul = scaled.Mul / base0sForBar;
                         }
                         par.Value.Set(res.Value.Value);
                         list.Add(par);
@@ -124,8 +124,8 @@ namespace Eco.Models
                     {
                         if (extAcc && externalAccBarModificators.Contains(res.Number))
                         {
-                            StringValue adr = (StringValue)list.FirstOrDefault(a => a.DeviceParameterNumber == res.Number)?.Value;
-                            adr.Mul = adr.Mul / base0sForBar;
+                            StringValue scaled = (StringValue)list.FirstOrDefault(a => a.DeviceParameterNumber == res.Number)?.Value;
+                            scaled.Mul = scaled.Mul / base0sForBar;
                         }
                         Parameter p = list.FirstOrDefault(a => a.DeviceParameterNumber == res.Number);
                         p?.Value.Set(res.Value.Value);

@@ -160,7 +160,7 @@ namespace Eco.Models
                         }
                         else
                         {
-                            var get_type = lorreren.GetType(adr);
+                            var get_type = lorreren.GetPumpType(adr);
                             if (get_type.Ok)
                             {
                                 switch (get_type.pumpType.ToUpper())

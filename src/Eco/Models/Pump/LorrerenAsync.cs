@@ -397,7 +397,7 @@ namespace Eco.Models.Pump
             return (false, $"Нет ответа от запрашиваемого устройства. Адрес: {address}. {msg}", null);
         }
 
-        public (bool Ok, string Error, string pumpType) GetType(int address)
+        public (bool Ok, string Error, string pumpType) GetPumpType(int address)
         {
             var message = new byte[10];
             message[0] = 0x37;
