@@ -135,6 +135,9 @@ namespace FirmwareSerializer
 				// зашифрованный файл
 				result = result.Concat(f.EncFileContent).ToArray();
 			});
+			//дополнение до минимальной длины упаковки (16 байт md5 и содержимое)
+			if (16 + result.Length < MIN_PACKED_SIZE_V1)
+				result = result.Concat(new byte[MIN_PACKED_SIZE_V1 - 16 - result.Length]).ToArray();
 
 			using (var md5 = MD5.Create())
 			{

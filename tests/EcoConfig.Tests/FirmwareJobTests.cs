@@ -121,6 +121,8 @@ namespace EcoConfig.Tests
 
             Assert.Equal(new[] { ("Eco 16.33", 16), ("Eco 14.31", 14) }, read.Select(f => (f.Version, f.HardwareId)));
             Assert.Equal(firmwares[1].EncFileContent, read[1].EncFileContent);
+            var one = FirmwareSerializer.FirmwareSerializer.Deserialize(FirmwareSerializer.FirmwareSerializer.Serialize(firmwares.Take(1).ToList()));
+            Assert.Equal(firmwares[0].EncFileContent, one.Single().EncFileContent);
 
             package[100] ^= 0xFF;
             Assert.Equal("Ошибка hash", Assert.Throws<ArgumentException>(() => FirmwareSerializer.FirmwareSerializer.Deserialize(package)).Message);
