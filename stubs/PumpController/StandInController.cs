@@ -89,6 +89,7 @@ namespace EcoConfig.Stubs
         public List<byte> Refuses = new List<byte>(); // requests, by their command byte, answered with a one-byte NAK
         public DateTime Clock = new DateTime(2026, 3, 15, 10, 20, 0);
         public List<StandInEvent> Events = new List<StandInEvent>();
+        public int? EventCount; // the count the log's records give, when not the number of its events
         public Dictionary<int, StandInUnit> Units = new Dictionary<int, StandInUnit>();
 
         public byte HardwareVersion = 16;
@@ -518,7 +519,7 @@ namespace EcoConfig.Stubs
             var e = Events[index];
             var parts = new List<byte[]>
             {
-                Digits(Events.Count, 4),
+                Digits(EventCount ?? Events.Count, 4),
                 Ascii(e.Date.ToString("yyMMddHHmmss")),
                 Digits((int)e.Type, 1)
             };

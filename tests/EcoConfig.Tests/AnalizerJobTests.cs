@@ -42,5 +42,21 @@ namespace EcoConfig.Tests
             Assert.Equal(new[] { Hex(request), Hex(answer), Hex(write), Hex(ack) }, heard.Select(s => s.Substring(s.IndexOf("7F")).TrimEnd()));
             Assert.All(heard, s => Assert.Matches(@"^\d\d\.\d\d\.\d{4} \d\d:\d\d:\d\d\.\d{3} 7F", s));
         }
+
+        [Fact]
+        public async Task AnalizerHandsOnWhatItHeardAndTheErrorWhenTheLineFails()
+        {
+            var line = new StandInController();
+            var heard = new List<string>();
+            var analizer = new LorrerenAnalizer(line.PortName, Controller.Baud, s => { lock (heard) heard.Add(s); });
+            line.Inject(new byte[] { 0x7F, 0x02, 0x34 });
+            await Wait.Until(() => heard.Count == 1);
+            line.Dispose();
+
+            await Wait.Until(() => heard.Count == 2);
+            analizer.Dispose();
+            Assert.EndsWith(" 7F 02 34", heard[0].TrimEnd());
+            Assert.DoesNotContain("7F", heard[1]);
+        }
     }
 }

@@ -119,14 +119,21 @@ namespace EcoConfig.Tests
             Assert.True(c.Has(6) && !c.Has(1));
         }
 
-        [Fact]
-        public void SingleSideBackToDoubleSideTurnsOffTheUnitsItDoesNotUse()
+        // the EU settings as InitConfiguration makes them in the view model
+        private static Eco.ViewModels.EuConfigurationVM EuSettings()
         {
             var vm = new Eco.ViewModels.EuConfigurationVM();
             for (int i = 0; i < vm.Settings.Length; i++)
                 vm.Settings[i] = new Eco.ViewModels.EuConfigurationItemVM { Mode = vm.ChannelMode.First() };
             for (int i = 0; i < 6; i++)
                 vm.SingleSideSettings[i] = new Eco.ViewModels.EuConfigurationItemSingleSideVM();
+            return vm;
+        }
+
+        [Fact]
+        public void SingleSideBackToDoubleSideTurnsOffTheUnitsItDoesNotUse()
+        {
+            var vm = EuSettings();
             var conf = new DeviceConfiguration();
             for (int i = 0; i < 3; i++)
                 (conf.EuModes[i], conf.AddressA[i], conf.AddressB[i]) = (EuMode.Separated, i + 1, i + 4);
@@ -140,6 +147,22 @@ namespace EcoConfig.Tests
             Assert.Equal(new[] { EuMode.Separated, EuMode.Off, EuMode.Off }, back.EuModes.Take(3));
             Assert.Equal(new[] { 1, 0, 0 }, back.AddressA.Take(3));
             Assert.Equal(new[] { 4, 0, 0 }, back.AddressB.Take(3));
+        }
+
+        [Fact]
+        public void EuSettingsWithoutTheFirstHoseMarkOnlyTheFirstHose()
+        {
+            var vm = EuSettings();
+            var conf = new DeviceConfiguration();
+            conf.EuModes[0] = conf.EuModes[1] = EuMode.Separated;
+            vm.ApplyConfiguration(conf);
+            vm.Settings[0].AddressSideA = null;
+            Assert.Equal("Не задан ни один адрес рукава", vm.ActiveErrorText);
+
+            vm.Settings[1].AddressSideA = 5;
+
+            Assert.Equal("Адрес первого рукава должен быть указан в любом случае", vm.ActiveErrorText);
+            Assert.Equal(new[] { true, false, false, false }, new[] { vm.Settings[0].IsAlertSideA, vm.Settings[0].IsAlertSideB, vm.Settings[1].IsAlertSideA, vm.Settings[1].IsAlertSideB });
         }
 
         [Fact]

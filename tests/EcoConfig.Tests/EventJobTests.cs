@@ -50,6 +50,13 @@ namespace EcoConfig.Tests
 
             Assert.Equal((false, "Журнал событий пуст"), result);
             Assert.Empty(list);
+
+            c.Events.Add(new StandInEvent { Type = LorrerenEventTypes.ET_OVERFLOW, Date = new DateTime(2026, 2, 3), Channel = 1, Volume = 1234 });
+            c.EventCount = 0;
+            result = await new EcoControllerModel().ReadAllEvents(c.PortName, Controller.Baud, 1, list);
+
+            Assert.Equal((false, "События отсутствуют"), result);
+            Assert.Empty(list);
         }
 
         [Fact]
@@ -61,6 +68,7 @@ namespace EcoConfig.Tests
 
             Assert.False(result.Result);
             Assert.StartsWith("Нет ответа от запрашиваемого устройства. Адрес: 9.", result.Description);
+            Assert.Null(await new PumpService(c.PortName, Controller.Baud).GetEventsCount(9));
         }
     }
 }

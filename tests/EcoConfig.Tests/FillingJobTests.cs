@@ -123,7 +123,8 @@ namespace EcoConfig.Tests
             c.Refuses.AddRange(new byte[] { 0x35, 0x36, (byte)'X' });
             using var pump = new PumpIssueModel(c.PortName, Controller.Baud);
 
-            Assert.False((await pump.Status(1)).Ok);
+            var status = await pump.Status(1);
+            Assert.Equal((false, "Команда не принята. Ответ ТРК: 0x15"), (status.Ok, status.Error));
             Assert.Equal((false, 0, "Ошибка санкционирования налива. Не удалось прочитать дозу с БМУ"), await pump.Sanction(1));
             Assert.Equal(LorrerenStatus.ALTERNATIVE, c.Channel(1).Status);
             Assert.Equal((false, "Команда не принята. Ответ ТРК: 0x15", 0L), await pump.Total(1));

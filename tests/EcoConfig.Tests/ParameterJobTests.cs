@@ -94,6 +94,8 @@ namespace EcoConfig.Tests
 
             var wrongPassword = await model.WriteParameters(model.ParamList, c.PortName, Controller.Baud, 1, "654321", true);
             Assert.Equal((false, "Ошибка установки параметра №150 значением 1200, проверьте правильность ввода пароля"), wrongPassword);
+            using (var lorreren = new Eco.Models.Pump.LorrerenAsync(c.PortName, Controller.Baud, false))
+                Assert.Equal((false, "Команда не принята. Ответ ТРК: 0x18"), lorreren.WriteParamRequest(1, 150, 1200, System.Text.Encoding.ASCII.GetBytes("654321")));
 
             Assert.Empty(c.Writes);
             Assert.Equal(1000, c.Parameters[150]);

@@ -216,7 +216,7 @@ namespace Eco.Models
 
                     return new PumpState()
                     {
-                        Error = status.Error
+                        Error = status.Ok ? trans.Error : status.Error
                     };
                 }
             });

@@ -299,7 +299,7 @@ namespace Eco.Models
                     if (eventTuple.Ok)
                         return eventTuple.Event.Quantity;
 
-                    return 0;
+                    return (int?)null;
                 });
             }
         }
@@ -313,7 +313,7 @@ namespace Eco.Models
                     List<LorrerenAsync.LorrerenEvent> events = new List<LorrerenAsync.LorrerenEvent>();
                     var resultTuple = lorreren.GetEvent(address, 0);
 
-                    if (resultTuple.Ok && resultTuple.Event.Quantity > 0)
+                    if (resultTuple.Ok)
                     {
                         for (var ev = 0; ev < resultTuple.Event.Quantity; ev++)
                         {

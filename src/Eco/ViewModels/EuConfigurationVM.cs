@@ -441,18 +441,18 @@ namespace Eco.ViewModels
                 return;
             }
 
+            for (int i = 0; i < Settings.Length; i++)
+            {
+                Settings[i].IsAlertSideA = false;
+                Settings[i].IsAlertSideB = false;
+            }
+
             if ((addresses[0] == null || addresses[0] == 0) && (addresses[8] == null || addresses[8] == 0))
             {
                 ActiveErrorText = "Адрес первого рукава должен быть указан в любом случае";
                 Settings[0].IsAlertSideA = true;
                 RaisePropertyChanged(nameof(IsActiveError));
                 return;
-            }
-
-            for (int i = 0; i < Settings.Length; i++)
-            {
-                Settings[i].IsAlertSideA = false;
-                Settings[i].IsAlertSideB = false;
             }
 
             var dupls = addresses.Where(q => q != null && q != 0).GroupBy(q => q.Value).Where(q => q.Count() > 1).ToList();

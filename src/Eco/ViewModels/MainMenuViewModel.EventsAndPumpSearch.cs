@@ -78,9 +78,8 @@ namespace Eco.ViewModels
                 ReadEventStatus = "Определение кол-ва событий";
                 EventList = new ObservableCollection<EventBaseVM>();
                 var result = await Controller.ReadAllEvents(SelectedPort, int.Parse(SelectedBaud), SelectedDeviceAddress, EventList, (z) => { ReadEventStatus = $"Чтение событий: {z}%"; });
-                if (result.Result)
-                    RaisePropertyChanged("EventList");
-                else
+                RaisePropertyChanged("EventList");
+                if (!result.Result)
                     Eco.Resources.Controls.Messagebox.Show("Журнал событий", result.Description, MessageBoxButton.OK, Eco.Resources.Controls.Messagebox.MessageType.Error);
                 AllButtonEnable = true;
                 ReadEventStatus = null;

@@ -121,7 +121,7 @@ namespace Eco.ViewModels
 
                 var result = await Controller.WriteParameters(Controller.AdjustParamList, SelectedPort, int.Parse(SelectedBaud), SelectedDeviceAddress, Password, true);
                 if (result.res)
-                    WriteParamButtonEnable = true;
+                    WriteAdjustParamButtonEnable = true;
                 else
                     Messagebox.Show("Запись юстировочных параметров", result.answer, MessageBoxButton.OK, Messagebox.MessageType.Error);
                 WriteAdjustParamButtonSpinEnable = Visibility.Collapsed;
@@ -510,6 +510,8 @@ namespace Eco.ViewModels
                 catch
                 {
                     Messagebox.Show("Обновление ПО", "Ошибка открытия COM порта", MessageBoxButton.OK, Messagebox.MessageType.Error);
+                    AllButtonEnable = true;
+                    return;
                 }
 
                 if (DownloadingFileName != null && DownloadingFileName != "" || firmware != null)

@@ -339,7 +339,8 @@ namespace Eco.ViewModels
             this.AnalizerClearLog = new DelegateCommand(() =>
             {
                 ClearText?.Invoke(this, null);
-                _analizerMessages.Clear();
+                lock (Locker)
+                    _analizerMessages.Clear();
             });
         }
 

@@ -47,8 +47,10 @@ namespace Eco.Models.Analizer
                     Flush(); // пауза на линии завершает пакет
                     continue;
                 }
-                catch
+                catch (Exception e)
                 {
+                    Flush();
+                    handler?.Invoke($"{DateTime.Now:dd.MM.yyyy HH:mm:ss.fff} {e.Message}{Environment.NewLine}"); // захват остановлен
                     break;
                 }
                 if (b == 0x7F && frame.Count > 0)

@@ -653,6 +653,7 @@ namespace Eco.Models.Downloader
             }
             catch
             {
+                sp.Close();
                 return "Ошибка открытия COM порта";
             }
             try
@@ -913,6 +914,7 @@ namespace Eco.Models.Downloader
             }
             catch
             {
+                sp.Close();
                 return "Ошибка открытия COM порта";
             }
             try

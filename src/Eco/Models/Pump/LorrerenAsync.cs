@@ -445,6 +445,8 @@ namespace Eco.Models.Pump
             if (success)
                 if (rbuf[0] == 0x06)
                     return (true, null);
+                else
+                    return (false, $"Команда не принята. Ответ ТРК: 0x{rbuf[0]:X2}");
             return (false, $"Нет ответа от запрашиваемого устройства. Адрес: {address}. {msg}");
         }
         public (bool Ok, string Error) WriteParamRequestArrType(int address, int paramNumber, byte[] paramValue, byte[] password)
@@ -463,6 +465,8 @@ namespace Eco.Models.Pump
             if (success)
                 if (rbuf[0] == 0x06)
                     return (true, null);
+                else
+                    return (false, $"Команда не принята. Ответ ТРК: 0x{rbuf[0]:X2}");
             return (false, $"Нет ответа от запрашиваемого устройства. Адрес: {address}. {msg}");
         }
         public (bool Ok, string Error) WriteTotal(int address, int totalValue)
@@ -475,6 +479,8 @@ namespace Eco.Models.Pump
             if (success)
                 if (rbuf[0] == 0x06)
                     return (true, null);
+                else
+                    return (false, $"Команда не принята. Ответ ТРК: 0x{rbuf[0]:X2}");
             return (false, $"Нет ответа от запрашиваемого устройства. Адрес: {address}. {msg}");
         }
 
